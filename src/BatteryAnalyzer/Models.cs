@@ -58,6 +58,9 @@ namespace BatteryAnalyzer
         /// <summary>Milliwatt-hours rendered in the unit people actually read on a laptop.</summary>
         public static string Wh(long mWh) => F("{0:0.00} Wh", mWh / 1000.0);
         public static string WattHours(double wh) => F("{0:0.00} Wh", wh);
+        /// <summary>Cuts text to at most max characters, ending a cut one with "…".</summary>
+        public static string Short(string text, int max)
+            => text.Length <= max ? text : text.Substring(0, max - 1) + "\u2026";
         /// <summary>
         /// The invariant N0 format groups with commas: 45250 gives "45,250 mWh".
         /// </summary>

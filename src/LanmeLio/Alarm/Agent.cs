@@ -422,7 +422,7 @@ namespace LanmeLio.Alarm
             {
                 Level next = core.NextLevel();
                 line2 = next == null ? "No alert until " + (r.OnAc ? "you unplug" : "you plug in")
-                    : "Next alert: " + (next.Dir == Direction.Up ? "plug in at " : "unplug at ") + next.Percent + "%";
+                    : "Next alert: " + (next.Dir == AlertDir.High ? "unplug at " : "plug in at ") + next.Percent + "%";
             }
             return "Battery Charge Alarm\n" + line1 + "\n" + line2;
         }

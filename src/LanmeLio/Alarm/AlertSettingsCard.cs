@@ -442,7 +442,7 @@ namespace LanmeLio.Alarm {
       Invalidate();
     }
 
-    Color TileBack(Tile t) { return t.Toggle.On ? Palette.Soft(t.Dir == AlertDir.Low ? Tone.Amber : Tone.Green) : Palette.GreySoft; }
+    Color TileBack(Tile t) { return t.Toggle.On ? Palette.Soft(t.Dir == AlertDir.Low ? Tone.Warn : Tone.Good) : Palette.GreySoft; }
 
     protected override void OnMouseClick(MouseEventArgs e) {
       base.OnMouseClick(e);
@@ -494,7 +494,7 @@ namespace LanmeLio.Alarm {
       // Bounds stay empty until the first layout with apply, so nothing is painted before then.
       if (r.IsEmpty) return;
       bool on = t.Toggle.On;
-      Tone tone = t.Dir == AlertDir.Low ? Tone.Amber : Tone.Green;
+      Tone tone = t.Dir == AlertDir.Low ? Tone.Warn : Tone.Good;
       // The half-pixel inset puts the 1-pixel stroke on whole pixels inside the tile.
       var f = new RectangleF(r.X + 0.5f, r.Y + 0.5f, r.Width - 1, r.Height - 1);
       float rad = T.F(10);

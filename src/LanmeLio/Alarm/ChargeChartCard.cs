@@ -123,7 +123,7 @@ namespace LanmeLio.Alarm
                 if (drawn.Contains(lv.Percent)) continue;
                 drawn.Add(lv.Percent);                        // overlapping thresholds share one line
                 float py = y(lv.Percent);
-                Color c = lv.Dir == AlertDirection.Falling ? Palette.Amber : Palette.Green;
+                Color c = lv.Dir == AlertDir.Low ? Palette.Amber : Palette.Green;
                 using (var marker = new Pen(c, T.F(1.3)) { DashStyle = D.DashStyle.Dash })
                     g.DrawLine(marker, plot.Left, py, plot.Right, py);
             }

@@ -50,6 +50,7 @@ namespace LanmeLio.Alarm
         Battery,
         Charging,
         Plugged,
+        Succeeded,
         Low,
         Alert,
         Paused,

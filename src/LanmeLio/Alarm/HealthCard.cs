@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Globalization;
 using System.Windows.Forms;
 using LanmeLio.Kit;
+using BatteryAnalyzer;
 
 namespace LanmeLio.Alarm
 {

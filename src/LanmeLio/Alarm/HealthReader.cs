@@ -131,8 +131,8 @@ namespace LanmeLio.Alarm
             // Nothing means more than full.
             if (h.HealthPct != null && h.HealthPct.Value > 100) h.HealthPct = 100;
             // Milliwatt-hours to watt-hours at one decimal: 57020 becomes 57.0.
-            if (a.DesignMWh != null)  h.DesignWh = Math.Round(a.DesignMWh.Value / 1000, 1);
-            if (a.FullMWh != null)    h.FullWh   = Math.Round(a.FullMWh.Value   / 1000, 1);
+            if (a.DesignMWh != null)  h.DesignWh = Math.Round(a.DesignMWh.Value / 1000.0, 1);
+            if (a.FullMWh != null)    h.FullWh   = Math.Round(a.FullMWh.Value   / 1000.0, 1);
             h.Cycles   = a.CycleCount;
 
             // The battery name is whatever the firmware reported; only something

@@ -504,7 +504,7 @@ namespace LanmeLio.Alarm
             thanks = false;
             title = a.Title;
             body = a.Body;
-            tone = a.Level.Dir == AlertDir.Low ? Tone.Warning : Tone.Bad;
+            tone = a.Level.Dir == AlertDir.Low ? Tone.Warn : Tone.Bad;
             snooze.Visible = true;
             dismiss.Visible = true;
             LayoutContent();

@@ -243,7 +243,7 @@ namespace LanmeLio.Alarm
                 if (drawn.Contains(mk.Percent)) continue;
                 drawn.Add(mk.Percent);
                 float mx = fi.X + fi.Width * Math.Min(100, mk.Percent) / 100f;
-                Color ink = mk.Dir == ThresholdDir.UnplugAbove ? Palette.Amber : Palette.Green;
+                Color ink = mk.Dir == AlertDir.High ? Palette.Amber : Palette.Green;
                 // A white halo under each mark so it stands clear of the fill.
                 using (var halo = new Pen(Color.White, T.F(4))) g.DrawLine(halo, mx, bar.Y + T.F(3), mx, bar.Bottom - T.F(3));
                 using (var p = new Pen(ink, T.F(2))) g.DrawLine(p, mx, bar.Y - T.F(3), mx, bar.Bottom + T.F(3));
@@ -253,7 +253,7 @@ namespace LanmeLio.Alarm
                 // The label is centred on its mark but kept within the bar's span, so a 100%
                 // mark's label is pulled left to end at the bar's right edge.
                 lx = Math.Max(bar.X, Math.Min(bar.Right - ls.Width, lx));
-                Ui.TextAt(g, lab, T.Small, Palette.Ink(mk.Dir == ThresholdDir.UnplugAbove ? Tone.Warn : Tone.Good), lx, markTop);
+                Ui.TextAt(g, lab, T.Small, Palette.Ink(mk.Dir == AlertDir.High ? Tone.Warn : Tone.Good), lx, markTop);
             }
         }
     }
@@ -282,7 +282,7 @@ namespace LanmeLio.Alarm
         public void SetAlert(ActiveAlert a, bool demo)
         {
             thanks = false;
-            tone = a.Level.Dir == ThresholdDir.UnplugAbove ? Tone.Warn : Tone.Good;
+            tone = a.Level.Dir == AlertDir.High ? Tone.Warn : Tone.Good;
             title = a.Title; body = a.Body;
             // A snooze with no end time falls through to the "Since" chip. A snooze with an end
             // time overrides the tone to Info.

@@ -226,7 +226,7 @@ namespace LanmeLio.Alarm
             {
                 // A timer exception must never take the agent down mid-script -
                 // log it, note it and end the script
-                Kit.KitProgram.LogError(ex);
+                LanmeLio.Kit.KitProgram.LogError(ex);
                 agent.SimNote("ERROR " + ex.Message);
                 Finish();
             }

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using LanmeLio.Kit;
+using BatteryAnalyzer;
 using Windows.ApplicationModel;
 
 namespace LanmeLio.Alarm

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using LanmeLio.Kit;
+using BatteryAnalyzer;
 
 namespace LanmeLio.Alarm
 {
