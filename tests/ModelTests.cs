@@ -250,7 +250,6 @@ public class RateTests
 // A script through the Alarm's own exe, as a child process with a data folder of its own.
 public class SimulationTests : IDisposable
 {
-    static readonly string Exe = new Uri(typeof(AlertEngine).Assembly.CodeBase).LocalPath;
     readonly string dir = Path.Combine(Path.GetTempPath(), "alarm-sim-" + Guid.NewGuid());
 
     public void Dispose() { Directory.Delete(dir, true); }
@@ -261,14 +260,10 @@ public class SimulationTests : IDisposable
         string s = Path.Combine(dir, "script.txt"), l = Path.Combine(dir, "alert.log");
         File.WriteAllText(s, script);
         File.Delete(l);
-        bool mono = Type.GetType("Mono.Runtime") != null;
-        string args = "--simulate \"" + s + "\" --alert-log \"" + l + "\" --background --data-dir \"" + Path.Combine(dir, "data") + "\"";
-        using (var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(mono ? "mono" : Exe, (mono ? "\"" + Exe + "\" " : "") + args) { UseShellExecute = false }))
-        {
-            Assert.True(p.WaitForExit(60000));
-            log = File.ReadAllText(l);
-            return p.ExitCode;
-        }
+        int code;
+        AlarmExe.Run("--simulate \"" + s + "\" --alert-log \"" + l + "\" --background --data-dir \"" + Path.Combine(dir, "data") + "\"", out code);
+        log = File.ReadAllText(l);
+        return code;
     }
 
     [Fact]

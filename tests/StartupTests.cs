@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using Microsoft.Win32;
 using Xunit;
@@ -8,7 +7,6 @@ using Xunit;
 // lock) starts fresh each run; each report's "after" line is the child reading the key back.
 public class StartupTests : IDisposable
 {
-    static readonly string Exe = new Uri(typeof(LanmeLio.Alarm.Startup).Assembly.CodeBase).LocalPath;
     const string Key = @"Software\LanmeLioTests";
     readonly string report = Path.GetTempFileName();
 
@@ -20,13 +18,9 @@ public class StartupTests : IDisposable
 
     string Run(string args)
     {
-        bool mono = Type.GetType("Mono.Runtime") != null;
-        var psi = new ProcessStartInfo(mono ? "mono" : Exe, (mono ? "\"" + Exe + "\" " : "") + args + " --out \"" + report + "\"") { UseShellExecute = false };
-        using (Process p = Process.Start(psi))
-        {
-            Assert.True(p.WaitForExit(60000));
-            Assert.Equal(0, p.ExitCode);
-        }
+        int code;
+        AlarmExe.Run(args + " --out \"" + report + "\"", out code);
+        Assert.Equal(0, code);
         return File.ReadAllText(report);
     }
 
