@@ -66,9 +66,7 @@ namespace LanmeLio.Kit
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            g.Clear(BackColor);
-            Ui.Smooth(g);
-            var r = new RectangleF(.5f, .5f, Width - 1, Height - 1);
+            RectangleF r = Begin(g);
             float rad = T.F(12);
             Ui.Fill(g, surface, r, rad);
             if (accent != Color.Empty)
