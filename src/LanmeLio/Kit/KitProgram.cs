@@ -10,12 +10,11 @@ namespace LanmeLio.Kit
     internal static class AppInfo
     {
         public static string ProductName { get; private set; }
-        public static string ShortName { get; private set; }
-        public static string Version { get; private set; }
 
+        /// <summary>The short name and version are the program's own; nothing here reads them yet.</summary>
         public static void Init(string productName, string shortName, string version)
         {
-            ProductName = productName; ShortName = shortName; Version = version;
+            ProductName = productName;
         }
 
         /// <summary>The Microsoft Store page of a product.</summary>
