@@ -75,6 +75,7 @@ public class AgentTests : IDisposable
         Assert.Contains("Alerts paused until", pausedTip);
         Assert.True(opened);
         Assert.True(watch.Elapsed.TotalSeconds < 25, "Exit did not end the run");
+        Assert.False(File.Exists(Path.Combine(dir, "errors.log")), "opening and closing the window logged an error");
     }
 
     [Fact]

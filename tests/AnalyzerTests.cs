@@ -141,24 +141,27 @@ public class AnalyzerTests : IDisposable
                     try { new TcpClient("127.0.0.1", port).Close(); break; }
                     catch (SocketException) { System.Threading.Thread.Sleep(100); }
                 }
-                var (code, text) = Run("--report", file, "--api-base", "http://127.0.0.1:" + port);
+                // The links come on the host that was asked, so SafeUrl keeps them.
+                var (code, text) = Run("--report", file, "--api-base", "http://localhost:" + port);
                 Assert.Equal(0, code);
                 Assert.Contains("Online lookup:    ok", text);
-                Assert.Contains("Battery found:    Lenovo L18M3P71 laptop battery, 57.00 Wh http://127.0.0.1:" + port + "/battery/5b10w13930", text);
-                Assert.Contains("Replacement:      http://127.0.0.1:" + port + "/part/5b10w13930", text);
+                Assert.Contains("Battery found:    Lenovo L18M3P71 laptop battery, 57.00 Wh http://localhost:" + port + "/battery/5b10w13930", text);
+                Assert.Contains("Replacement:      http://localhost:" + port + "/part/5b10w13930", text);
             }
             finally { server.Kill(); }
         }
     }
 
     [Theory]
-    [InlineData(true, "Full charge:      49.50 Wh")]
-    [InlineData(false, "Note:             powercfg /batteryreport: no battery is installed (error 0x10d2).")]
-    public void LiveStartReadsBatteryThroughPowercfg(bool battery, string expected)
+    [InlineData("full", "Full charge:      49.50 Wh")]
+    [InlineData("empty", "Note:             powercfg /batteryreport: the report lists no batteries.")]
+    [InlineData("none", "Note:             powercfg /batteryreport: no battery is installed (error 0x10d2).")]
+    public void LiveStartReadsBatteryThroughPowercfg(string battery, string expected)
     {
-        if (battery)
+        string bat = Path.Combine(dir, "BAT0");
+        if (battery != "none") Directory.CreateDirectory(bat);
+        if (battery == "full")
         {
-            string bat = Directory.CreateDirectory(Path.Combine(dir, "BAT0")).FullName;
             File.WriteAllText(Path.Combine(bat, "energy_full_design"), "57000000\n");
             File.WriteAllText(Path.Combine(bat, "energy_full"), "49500000\n");
             File.WriteAllText(Path.Combine(bat, "model_name"), "5B10W51867\n");

@@ -120,7 +120,7 @@ public class SettingsTests
 
     [Theory]
     [InlineData(null)]
-    [InlineData("\u0001\u0002 garbage == \uFFFD\nLow20=maybe\nSoundRepeats=99\nSoundName=foghorn\nCustomPercent=-5\nQuietFrom=2000")]
+    [InlineData("\u0001\u0002 garbage == \uFFFD\nLow20=maybe\nSoundRepeats=many\nCustomPercent=85%\nQuietFrom=22:00")]
     public void BadOrMissingFileGivesDefaults(string content)
     {
         string path = Path.Combine(Path.GetTempPath(), "alarm-test-" + Guid.NewGuid() + ".txt");
@@ -136,11 +136,11 @@ public class SettingsTests
     public void SavedSettingsLoadBack()
     {
         string path = Path.Combine(Path.GetTempPath(), "alarm-test-" + Guid.NewGuid(), "settings.txt");
-        var s = new AlarmSettings { Low20 = false, Full100 = true, CustomOn = true, CustomPercent = 30, Sound = false, SoundName = "bell", SoundRepeats = 7, QuietOn = true, QuietFrom = 60, QuietTo = 90, CloseExplained = true };
+        var s = new AlarmSettings { Low20 = false, Full100 = true, CustomOn = true, CustomPercent = -5, Sound = false, SoundName = "foghorn", SoundRepeats = 99, QuietOn = true, QuietFrom = 2000, QuietTo = 90, CloseExplained = true };
         s.Save(path);
         var t = AlarmSettings.Load(path);
         Assert.Equal(s.Levels().Select(l => l.Signature), t.Levels().Select(l => l.Signature));
-        Assert.Equal(new object[] { false, "bell", 7, true, 60, 90, true }, new object[] { t.Sound, t.SoundName, t.SoundRepeats, t.QuietOn, t.QuietFrom, t.QuietTo, t.CloseExplained });
+        Assert.Equal(new object[] { false, "foghorn", 99, true, 2000, 90, true }, new object[] { t.Sound, t.SoundName, t.SoundRepeats, t.QuietOn, t.QuietFrom, t.QuietTo, t.CloseExplained });
         Assert.Equal(AlertDir.Low, t.Levels()[4].Dir);
         Directory.Delete(Path.GetDirectoryName(path), true);
     }

@@ -28,6 +28,7 @@ namespace BatteryAnalyzer
             try
             {
                 data = report == null ? LiveCollector.Collect() : ReportParser.ParseFile(report);
+                if (report != null && data.Units.Count == 0) throw new ReportException(ReportProblem.NoBatteryData, "The battery report lists no battery.");
             }
             catch (ReportException ex)
             {

@@ -10,7 +10,8 @@ namespace BatteryAnalyzer
 {
     /// <summary>
     /// Reads the XML battery report that "powercfg /batteryreport /xml" writes. Every failure is a
-    /// ReportException whose ReportProblem says what is wrong with the file.
+    /// ReportException whose ReportProblem says what is wrong with the file. A report that lists no
+    /// battery still parses, with no units: the callers decide what that means.
     /// </summary>
     internal static class ReportParser
     {
@@ -66,7 +67,6 @@ namespace BatteryAnalyzer
                 if (data.Units.Count == 0) throw new ReportException(ReportProblem.Damaged, "The XML breaks off before any battery: " + ex.Message, ex);
                 data.Recovered = true;
             }
-            if (data.Units.Count == 0) throw new ReportException(ReportProblem.NoBatteryData, "The battery report lists no battery.");
             data.Sources.Add("powercfg battery report " + Path.GetFileName(path));
             return data;
         }

@@ -21,23 +21,37 @@ namespace LanmeLio.Alarm
 
         private static readonly CultureInfo C = CultureInfo.InvariantCulture;
 
-        public bool Low20 { get; set; } = true;
-        public bool High80 { get; set; } = true;
+        public bool Low20 { get; set; }
+        public bool High80 { get; set; }
         public bool High90 { get; set; }
         public bool Full100 { get; set; }
         public bool CustomOn { get; set; }
-        public int CustomPercent { get; set; } = 85;
-        public bool Notify { get; set; } = true;
-        public bool Sound { get; set; } = true;
-        public string SoundName { get; set; } = "chime";
-        public int SoundRepeats { get; set; } = 3;
-        public bool Popup { get; set; } = true;
+        public int CustomPercent { get; set; }
+        public bool Notify { get; set; }
+        public bool Sound { get; set; }
+        public string SoundName { get; set; }
+        public int SoundRepeats { get; set; }
+        public bool Popup { get; set; }
         public bool QuietOn { get; set; }
         /// <summary>Minutes after midnight.</summary>
-        public int QuietFrom { get; set; } = 22 * 60;
-        public int QuietTo { get; set; } = 7 * 60;
+        public int QuietFrom { get; set; }
+        public int QuietTo { get; set; }
         /// <summary>The "still running in the notification area" note has been shown once.</summary>
         public bool CloseExplained { get; set; }
+
+        public AlarmSettings()
+        {
+            Low20 = true;
+            High80 = true;
+            CustomPercent = 85;
+            Notify = true;
+            Sound = true;
+            SoundName = "chime";
+            SoundRepeats = 3;
+            Popup = true;
+            QuietFrom = 22 * 60;
+            QuietTo = 7 * 60;
+        }
 
         /// <summary>A custom level up to 50% warns on the way down, above it on the way up.</summary>
         public static AlertDir CustomDir(int percent)
@@ -101,7 +115,7 @@ namespace LanmeLio.Alarm
                 string v = line.Substring(eq + 1).Trim();
                 bool b = v == "true";
                 int n;
-                bool isNumber = int.TryParse(v, NumberStyles.None, C, out n);
+                bool isNumber = int.TryParse(v, NumberStyles.AllowLeadingSign, C, out n);
                 bool isBool = b || v == "false";
                 switch (line.Substring(0, eq).Trim())
                 {
@@ -110,15 +124,15 @@ namespace LanmeLio.Alarm
                     case "High90": if (isBool) s.High90 = b; break;
                     case "Full100": if (isBool) s.Full100 = b; break;
                     case "CustomOn": if (isBool) s.CustomOn = b; break;
-                    case "CustomPercent": if (isNumber && n >= 5 && n <= 100) s.CustomPercent = n; break;
+                    case "CustomPercent": if (isNumber) s.CustomPercent = n; break;
                     case "Notify": if (isBool) s.Notify = b; break;
                     case "Sound": if (isBool) s.Sound = b; break;
-                    case "SoundName": if (Array.IndexOf(SoundIds, v) >= 0) s.SoundName = v; break;
-                    case "SoundRepeats": if (isNumber && n >= 1 && n <= 10) s.SoundRepeats = n; break;
+                    case "SoundName": s.SoundName = v; break;
+                    case "SoundRepeats": if (isNumber) s.SoundRepeats = n; break;
                     case "Popup": if (isBool) s.Popup = b; break;
                     case "QuietOn": if (isBool) s.QuietOn = b; break;
-                    case "QuietFrom": if (isNumber && n < 24 * 60) s.QuietFrom = n; break;
-                    case "QuietTo": if (isNumber && n < 24 * 60) s.QuietTo = n; break;
+                    case "QuietFrom": if (isNumber) s.QuietFrom = n; break;
+                    case "QuietTo": if (isNumber) s.QuietTo = n; break;
                     case "CloseExplained": if (isBool) s.CloseExplained = b; break;
                 }
             }

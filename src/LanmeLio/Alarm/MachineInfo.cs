@@ -74,27 +74,14 @@ namespace LanmeLio.Alarm
         {
             MachineInfo m = new MachineInfo();
             const string cim = "root\\cimv2";
-            foreach (Dictionary<string, object> row in Wmi.Query(cim, "SELECT Manufacturer, Model, SystemFamily, PCSystemType FROM Win32_ComputerSystem", 10000))
+            foreach (Dictionary<string, object> row in Wmi.Query(cim, "SELECT Manufacturer, Model, SystemFamily FROM Win32_ComputerSystem", 10000))
             {
                 m.Manufacturer = Str(row, "Manufacturer");
                 m.Model = Str(row, "Model");
                 m.Family = Str(row, "SystemFamily");
-                // PCSystemType 2 is "Mobile".
-                m.IsLaptop = Wmi.Long(row, "PCSystemType") == 2;
             }
-            foreach (Dictionary<string, object> row in Wmi.Query(cim, "SELECT Name, Version FROM Win32_ComputerSystemProduct", 10000))
-            {
-                m.ProductCode = Str(row, "Name");
+            foreach (Dictionary<string, object> row in Wmi.Query(cim, "SELECT Version FROM Win32_ComputerSystemProduct", 10000))
                 m.ProductVersion = Str(row, "Version");
-            }
-            m.HasBattery = Wmi.Query(cim, "SELECT DeviceID FROM Win32_Battery", 10000).Count > 0;
-            // A battery in a machine that doesn't say it is mobile still makes it a laptop.
-            if (m.HasBattery) m.IsLaptop = true;
-            foreach (Dictionary<string, object> row in Wmi.Query(cim, "SELECT Caption, BuildNumber FROM Win32_OperatingSystem", 10000))
-            {
-                m.OsName = Str(row, "Caption");
-                m.OsBuild = (int)(Wmi.Long(row, "BuildNumber") ?? 0);
-            }
             return m;
         }
 

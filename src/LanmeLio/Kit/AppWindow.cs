@@ -197,14 +197,14 @@ namespace LanmeLio.Kit
             {
                 timer.Stop();
                 timer.Dispose();
-                try { Capture(); }
+                try { SavePages(); }
                 catch (Exception ex) { KitProgram.LogError(ex); }
                 Close();
             };
             timer.Start();
         }
 
-        private void Capture()
+        private void SavePages()
         {
             string dir = KitProgram.CaptureDir, name = KitProgram.CaptureName ?? "window";
             Directory.CreateDirectory(dir);
@@ -247,7 +247,13 @@ namespace LanmeLio.Kit
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing) { tips.Dispose(); T.Dispose(); }
+            if (disposing)
+            {
+                // The cards off the page too: they are nobody else's children.
+                foreach (CardBase c in known) c.Dispose();
+                tips.Dispose();
+                T.Dispose();
+            }
             base.Dispose(disposing);
         }
     }

@@ -11,7 +11,7 @@ namespace LanmeLio.Kit
     {
         public static string ProductName { get; private set; }
 
-        /// <summary>The short name and version are the program's own; nothing here reads them yet.</summary>
+        /// <summary>The short name and version are the program's own.</summary>
         public static void Init(string productName, string shortName, string version)
         {
             ProductName = productName;
