@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Linq;
+using LanmeLio.Alarm;
 using LanmeLio.Kit;
 using Xunit;
 
@@ -28,6 +29,21 @@ public class KitTests
             Assert.True(h >= 2 * line);
             Assert.InRange(bottom, h - line, h - 1);
             Assert.True(right <= width, "ink at x " + right);
+        }
+    }
+
+    // A card measures its wrapped text at the width it draws it: the charge-limit headline fits one
+    // line inside the padding only from a certain card width on, and one pixel less is a line taller.
+    [Fact]
+    public void ChargeLimitHeadlineIsMeasuredAtTheWidthItIsDrawn()
+    {
+        using (var t = new Theme(96))
+        using (var card = new ChargeLimitCard(t))
+        {
+            string head = ChargeLimitAdvice.For(null).Headline;
+            int inner = Enumerable.Range(100, 900).First(w => Ui.WrappedHeight(head, t.BodyBold, w) == Ui.WrappedHeight(head, t.BodyBold, 2000));
+            int width = inner + 2 * card.Pad;
+            Assert.True(card.MeasureHeight(width - 1) > card.MeasureHeight(width));
         }
     }
 

@@ -304,9 +304,9 @@ namespace BatteryAnalyzer
             if (ex is WebException we)
             {
                 // GetResponse throws for error statuses. When a response is attached, its code is
-                // reported, e.g. "HTTP 407" from a proxy.
+                // reported, e.g. "HTTP 407" from a proxy, and the response is released.
                 if (we.Response is HttpWebResponse hr)
-                    return new OnlineLookupException("HTTP " + (int)hr.StatusCode);
+                    using (hr) return new OnlineLookupException("HTTP " + (int)hr.StatusCode);
                 switch (we.Status)
                 {
                     case WebExceptionStatus.ConnectFailure:

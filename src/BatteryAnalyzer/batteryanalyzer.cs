@@ -380,13 +380,13 @@ namespace BatteryAnalyzer
             // code.
             if (message.IndexOf("0x10d2", StringComparison.OrdinalIgnoreCase) >= 0)
                 return "no battery is installed (error 0x10d2).";
-            // Whitespace runs collapse to single spaces, the text is capped at 200 characters plus
-            // "...", and empty output becomes "failed". The trailing period is trimmed so the
-            // sentence does not end with "..".
-            string cleaned = string.Join(" ", message.Split(new[] { ' ', '\r', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries));
+            // Whitespace runs collapse to single spaces and the trailing period is trimmed, so the
+            // sentence does not end with ".."; the text is then capped at 200 characters plus
+            // "...", and empty output becomes "failed".
+            string cleaned = string.Join(" ", message.Split(new[] { ' ', '\r', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries)).TrimEnd('.');
             if (cleaned.Length > 200) cleaned = cleaned.Substring(0, 200) + "...";
             if (cleaned.Length == 0) cleaned = "failed";
-            return Fmt.F("{0} (exit code {1}).", cleaned.TrimEnd('.'), exitCode);
+            return Fmt.F("{0} (exit code {1}).", cleaned, exitCode);
         }
 
         static void TryDelete(string path)

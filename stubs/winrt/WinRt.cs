@@ -17,6 +17,7 @@ namespace Windows.Foundation
         AsyncStatus Status { get; }
         Exception ErrorCode { get; }
         TResult GetResults();
+        void Cancel();
     }
 
     // An operation that runs on the thread pool; a Completed handler set after it ended is called at
@@ -37,9 +38,17 @@ namespace Windows.Foundation
                 try { result = work(); s = AsyncStatus.Completed; }
                 catch (Exception ex) { error = ex; s = AsyncStatus.Error; }
                 AsyncOperationCompletedHandler<TResult> h;
-                lock (gate) { status = s; h = completed; }
+                lock (gate) { if (status != AsyncStatus.Started) return; status = s; h = completed; }
                 if (h != null) h(this, s);
             });
+        }
+
+        // A canceled operation ends at once as Canceled; its work's late result is dropped.
+        public void Cancel()
+        {
+            AsyncOperationCompletedHandler<TResult> h;
+            lock (gate) { if (status != AsyncStatus.Started) return; status = AsyncStatus.Canceled; h = completed; }
+            if (h != null) h(this, AsyncStatus.Canceled);
         }
 
         public AsyncOperationCompletedHandler<TResult> Completed

@@ -259,8 +259,7 @@ namespace LanmeLio.Alarm {
       // the tile was created with.
       ct.Dir = AlarmSettings.CustomDir(custom.Value);
       ct.Toggle.OnColor = ct.Dir == AlertDir.Low ? Palette.Amber : Palette.Green;
-      ct.Toggle.Invalidate();
-      Invalidate();
+      ApplyTileColors();
     }
 
     // Some wording depends on a choice, so it is rebuilt rather than fixed

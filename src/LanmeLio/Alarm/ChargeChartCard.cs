@@ -43,7 +43,7 @@ namespace LanmeLio.Alarm
             int h = Math.Max(T.S(190), Math.Min(T.S(260), (int)(width * 0.3)));
             // This must add up to what PaintContent lays out: the tick label row (text plus 8),
             // the 30-pixel legend band and the 6-pixel top inset.
-            return Pad + TitleHeight + h + Ui.Measure("8", T.Small).Height + T.S(8) + T.S(30) + Pad - T.S(6);
+            return Pad + TitleHeight + h + Ui.Measure("8", T.Small).Height + T.S(8) + T.S(30) + Pad + T.S(6);
         }
 
         protected override void PaintContent(Graphics g)

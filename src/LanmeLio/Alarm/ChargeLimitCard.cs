@@ -51,7 +51,7 @@ namespace LanmeLio.Alarm
         {
             int x = Pad, w = width - Pad * 2, y = Pad + TitleHeight;
             int chip = advice.Vendor == null ? 0 : Ui.ChipWidth(T, advice.Vendor) + T.S(10);
-            int head = HeadH(width);
+            int head = HeadH(w);
             if (paint)
             {
                 if (advice.Vendor != null) Ui.Chip(g, T, advice.Vendor, Tone.Info, x, y);

@@ -173,7 +173,14 @@ namespace LanmeLio.Alarm
         public void Begin(Agent a)
         {
             agent = a;
-            while (index < steps.Count && steps[index].At <= TimeSpan.Zero) Apply(steps[index++]);
+            // A failing step at offset zero is noted and ends the script, as in Run.
+            try { while (index < steps.Count && steps[index].At <= TimeSpan.Zero) Apply(steps[index++]); }
+            catch (Exception ex)
+            {
+                LanmeLio.Kit.KitProgram.LogError(ex);
+                agent.SimNote("ERROR " + ex.Message);
+                Finish();
+            }
             realLast = DateTime.UtcNow;
             timer = new Timer();
             // The tick only sets granularity. The budget is based on real elapsed time, so tick

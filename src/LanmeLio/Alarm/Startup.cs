@@ -316,9 +316,10 @@ namespace LanmeLio.Alarm
             using (System.Threading.ManualResetEvent done = new System.Threading.ManualResetEvent(false))
             {
                 // A WinRT operation that has already finished calls a newly set Completed handler
-                // at once, so no completion is missed.
-                op.Completed = delegate { done.Set(); };
-                if (!done.WaitOne(20000)) throw new TimeoutException("Windows didn't answer within 20 seconds.");
+                // at once, so no completion is missed. One that ends after the timeout finds the
+                // event disposed.
+                op.Completed = delegate { try { done.Set(); } catch (ObjectDisposedException) { } };
+                if (!done.WaitOne(20000)) { op.Cancel(); throw new TimeoutException("Windows didn't answer within 20 seconds."); }
                 switch (op.Status)
                 {
                     case Windows.Foundation.AsyncStatus.Completed: return op.GetResults();

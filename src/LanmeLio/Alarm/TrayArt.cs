@@ -98,7 +98,7 @@ namespace LanmeLio.Alarm {
                         for (int c = 0; c < looks.Length; c++) {
                             using (Bitmap icon = Draw(sizes[r], looks[c], levels[c])) {
                                 g.DrawImage(icon, new Rectangle(8 + c * 200, 8 + r * 200, sizes[r] * 6, sizes[r] * 6));
-                                g.DrawImageUnscaled(icon, 8 + c * 40, cellH - 40);
+                                g.DrawImageUnscaled(icon, 8 + (r * looks.Length + c) * 40, cellH - 40);
                             }
                         }
                     }
