@@ -41,7 +41,8 @@ public class KitTests
         using (var card = new ChargeLimitCard(t))
         {
             string head = ChargeLimitAdvice.For(null).Headline;
-            int inner = Enumerable.Range(100, 900).First(w => Ui.WrappedHeight(head, t.BodyBold, w) == Ui.WrappedHeight(head, t.BodyBold, 2000));
+            int oneLine = Ui.WrappedHeight(head, t.BodyBold, 2000);
+            int inner = Enumerable.Range(100, 900).First(w => Ui.WrappedHeight(head, t.BodyBold, w) == oneLine);
             int width = inner + 2 * card.Pad;
             Assert.True(card.MeasureHeight(width - 1) > card.MeasureHeight(width));
         }
