@@ -97,7 +97,7 @@ namespace LanmeLio.Alarm {
         // The caption depends on the repeat count and may wrap differently, so the page reflows.
         if (!suppress && settings != null) { settings.SoundRepeats = repeats.Value; UpdateCaptions(); Changed2(); Relayout(); }
       };
-      test = new FlatButton(t, "Test", ButtonKind.Secondary, "\uE768") { Compact = true };
+      test = new FlatButton(t, "Test", ButtonKind.Secondary, Glyphs.Play) { Compact = true };
       test.Click += (s, e) => { if (TestSound != null) TestSound(); };
       sound.Extras.Add(soundChoice); sound.Extras.Add(repeats); sound.Extras.Add(test);
 
@@ -110,11 +110,11 @@ namespace LanmeLio.Alarm {
       quietTo.ValueChanged   += (s, e) => { if (!suppress && settings != null) { settings.QuietTo = quietTo.Value; Changed2(); } };
       quiet.Extras.Add(quietFrom); quiet.Extras.Add(quietTo_); quiet.Extras.Add(quietTo);
 
-      startupSettings = new FlatButton(t, "Open Startup settings", ButtonKind.Link, "\uE713") { Compact = true, Visible = false };
+      startupSettings = new FlatButton(t, "Open Startup settings", ButtonKind.Link, Glyphs.Settings) { Compact = true, Visible = false };
       startupSettings.Click += (s, e) => { if (OpenStartupSettings != null) OpenStartupSettings(); };
       start.Extras.Add(startupSettings);
 
-      learnMore = new FlatButton(t, "Why it helps", ButtonKind.Link, "\uE946") { Compact = true };
+      learnMore = new FlatButton(t, "Why it helps", ButtonKind.Link, Glyphs.Info) { Compact = true };
       learnMore.Click += (s, e) => { if (LearnMore != null) LearnMore(); };
 
       foreach (var r in new[] { sound, quiet, start }) foreach (var c2 in r.Extras) {

@@ -19,7 +19,7 @@ namespace LanmeLio.Alarm
         {
             Title = "Your laptop's built-in charge limit";
             Span = 6;
-            guide = new FlatButton(t, "How charge limits work", ButtonKind.Secondary, "\uE897");
+            guide = new FlatButton(t, "How charge limits work", ButtonKind.Secondary, Glyphs.Help);
             guide.Compact = true;
             guide.Click += delegate { if (GuideAction != null) GuideAction(); };
             AddButton(guide);

@@ -33,9 +33,9 @@ namespace LanmeLio.Alarm
         {
             Title = "Battery health";
             Span = 6;
-            replace = new FlatButton(t, "Find a replacement battery", ButtonKind.Primary, "\uE7BF");
-            analyzer = new FlatButton(t, "Get Battery Analyzer", ButtonKind.Secondary, "\uE896");
-            parts = new FlatButton(t, "Parts for this laptop", ButtonKind.Link, "\uE774");
+            replace = new FlatButton(t, "Find a replacement battery", ButtonKind.Primary, Glyphs.Cart);
+            analyzer = new FlatButton(t, "Get Battery Analyzer", ButtonKind.Secondary, Glyphs.Download);
+            parts = new FlatButton(t, "Parts for this laptop", ButtonKind.Link, Glyphs.Globe);
             foreach (FlatButton b in new[] { replace, analyzer, parts })
             {
                 b.Compact = true;

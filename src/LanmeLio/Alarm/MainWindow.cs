@@ -57,8 +57,8 @@ namespace LanmeLio.Alarm
 			MinimumWindowSize = new Size(820, 600);
 			PrivacyText = "Battery Charge Alarm reads the battery level and charging state from Windows and keeps a small history (one value per minute, 30 days) in %LOCALAPPDATA%\\LanmeLio\\BatteryChargeAlarm on this PC. Nothing is uploaded and there is no telemetry. Links open lanmelio.com in your browser with your laptop model and, for battery links, the battery's part number and capacity. Serial numbers, user and computer names are never read or sent.";
 
-			pauseButton = AddHeaderButton("Pause 1 h", "\uE823", ButtonKind.Secondary, "Pause alerts for 1 hour", TogglePause);
-			demoButton = AddHeaderButton("Demo", "\uE768", ButtonKind.Secondary, "Show a simulated laptop battery", ToggleDemo);
+			pauseButton = AddHeaderButton("Pause 1 h", Glyphs.Clock, ButtonKind.Secondary, "Pause alerts for 1 hour", TogglePause);
+			demoButton = AddHeaderButton("Demo", Glyphs.Play, ButtonKind.Secondary, "Show a simulated laptop battery", ToggleDemo);
 			AddStandardButtons(SitePath);
 
 			notice = new NoticeCard(T);
@@ -187,7 +187,7 @@ namespace LanmeLio.Alarm
 			// The demo gets a copy of the real settings, so edits made in the demo leave the real
 			// ones unchanged.
 			demo = new DemoSession(agent.Core.Settings.Clone(), opt.Capture, opt.DemoAlert);
-			demoButton.Glyph = "\uE850";
+			demoButton.Glyph = Glyphs.Battery;
 			Header.Relabel(demoButton, "My battery");
 			Bind(demo.Core);
 			if (render)
@@ -200,7 +200,7 @@ namespace LanmeLio.Alarm
 			Bind(agent.Core);
 			if (demo != null) demo.Dispose();
 			demo = null;
-			demoButton.Glyph = "\uE768";
+			demoButton.Glyph = Glyphs.Play;
 			Header.Relabel(demoButton, "Demo");
 			QueryStartup();  // startup state can have changed while the demo hid the real settings
 			Render(true);
@@ -397,8 +397,8 @@ namespace LanmeLio.Alarm
 					? "This looks like a virtual machine, which has no battery of its own. Battery Charge Alarm is made for laptops: it reminds you to plug in at about 20% and to unplug at about 80%, so the battery lasts longer. The demo shows how it works."
 					: "This PC doesn't report a battery to Windows, so it is probably a desktop PC. Battery Charge Alarm is made for laptops: it reminds you to plug in at about 20% and to unplug at about 80%, so the battery lasts longer. The demo shows how it works.");
 			noBattery.Set(Tone.Info, "No battery found", text, false);
-			noBattery.AddAction("Show demo", ButtonKind.Primary, "\uE768", () => { if (demo == null) StartDemo(true); });
-			noBattery.AddAction("Check again", ButtonKind.Secondary, "\uE72C", () => { agent.ReadNow(); Render(true); });
+			noBattery.AddAction("Show demo", ButtonKind.Primary, Glyphs.Play, () => { if (demo == null) StartDemo(true); });
+			noBattery.AddAction("Check again", ButtonKind.Secondary, Glyphs.Refresh, () => { agent.ReadNow(); Render(true); });
 			// FillLive shows the pause button again when the card view comes back.
 			pauseButton.Visible = false;
 			Header.LayoutButtons();
@@ -432,7 +432,7 @@ namespace LanmeLio.Alarm
 			SetSubtitle((core.IsDemo ? "Demo \u00b7 " : string.Empty) + (model ?? (core.IsDemo ? "simulated laptop" : "This laptop")) + " \u00b7 " + state);
 			bool paused = core.Engine.IsPaused(now);
 			Header.Relabel(pauseButton, paused ? "Resume alerts" : "Pause 1 h");
-			pauseButton.Glyph = paused ? "\uE768" : "\uE823";
+			pauseButton.Glyph = paused ? Glyphs.Play : Glyphs.Clock;
 		}
 
 		private void FillNotice()

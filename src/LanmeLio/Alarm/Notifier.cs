@@ -445,8 +445,8 @@ namespace LanmeLio.Alarm
             Bounds = new Rectangle(-32000, -32000, theme.S(372), theme.S(140));
 
             dismiss = new FlatButton(theme, "Dismiss", ButtonKind.Primary, null) { Compact = true, BackColor = Palette.Card, TabStop = false };
-            snooze = new FlatButton(theme, "Snooze 5 min", ButtonKind.Secondary, "\uE823") { Compact = true, BackColor = Palette.Card, TabStop = false };
-            close = new FlatButton(theme, theme.Icons == null ? "\u00D7" : string.Empty, ButtonKind.Link, "\uE711") { Compact = true, BackColor = Palette.Card, TabStop = false };
+            snooze = new FlatButton(theme, "Snooze 5 min", ButtonKind.Secondary, Glyphs.Clock) { Compact = true, BackColor = Palette.Card, TabStop = false };
+            close = new FlatButton(theme, theme.Icons == null ? "\u00D7" : string.Empty, ButtonKind.Link, Glyphs.Cancel) { Compact = true, BackColor = Palette.Card, TabStop = false };
             close.AccessibleName = "Dismiss";
             foreach (FlatButton b in new[] { dismiss, snooze, close }) Controls.Add(b);
             dismiss.Click += delegate { Raise(DismissClicked); };

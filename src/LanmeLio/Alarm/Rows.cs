@@ -31,7 +31,7 @@ namespace LanmeLio.Alarm
             : base(t)
         {
             Span = 4;
-            plug = new FlatButton(t, "Unplug (demo)", ButtonKind.Secondary, "\uE83E") { Compact = true, Visible = false };
+            plug = new FlatButton(t, "Unplug (demo)", ButtonKind.Secondary, Glyphs.Plug) { Compact = true, Visible = false };
             plug.Click += delegate { if (PlugAction != null) PlugAction(); };
             AddButton(plug);
         }
@@ -198,9 +198,9 @@ namespace LanmeLio.Alarm
                 var dot = new RectangleF(left + T.F(14), bodyBottom + T.F(12), T.F(24), T.F(24));
                 if (T.Icons != null)
                 {
-                    Size sz = Ui.Measure("\uEA18", T.Icons);
+                    Size sz = Ui.Measure(Glyphs.Shield, T.Icons);
                     Ui.Dot(g, Palette.Card, dot.X + dot.Width / 2, dot.Y + dot.Height / 2, dot.Width / 2);
-                    Ui.TextAt(g, "\uEA18", T.Icons, Palette.Green,
+                    Ui.TextAt(g, Glyphs.Shield, T.Icons, Palette.Green,
                               (int)(dot.X + (dot.Width - sz.Width) / 2), (int)(dot.Y + (dot.Height - sz.Height) / 2 + T.F(1)));
                 }
                 int fl = left + T.S(48), fw = inner - T.S(52);
@@ -269,8 +269,8 @@ namespace LanmeLio.Alarm
         public AlertCard(Theme t)
             : base(t)
         {
-            dismiss = new FlatButton(t, "Dismiss", ButtonKind.Primary, "\uE73E");
-            snooze = new FlatButton(t, "Snooze 5 min", ButtonKind.Secondary, "\uE823");
+            dismiss = new FlatButton(t, "Dismiss", ButtonKind.Primary, Glyphs.CheckMark);
+            snooze = new FlatButton(t, "Snooze 5 min", ButtonKind.Secondary, Glyphs.Clock);
             AddButton(snooze); AddButton(dismiss);
             dismiss.Click += delegate { if (DismissAction != null) DismissAction(); };
             snooze.Click += delegate { if (SnoozeAction != null) SnoozeAction(); };
@@ -394,7 +394,7 @@ namespace LanmeLio.Alarm
         {
             Title = "Charging habits";
             Span = 4;
-            clear = new FlatButton(t, "Clear history", ButtonKind.Link, "\uE711") { Compact = true };
+            clear = new FlatButton(t, "Clear history", ButtonKind.Link, Glyphs.Cancel) { Compact = true };
             clear.Click += delegate { if (ClearAction != null) ClearAction(); };
             AddButton(clear);
         }
