@@ -381,9 +381,9 @@ namespace BatteryAnalyzer
                 return;
             }
             double slopePerDay = (n * sxy - sx * sy) / denom;
-            // 30.436875 is 365.2425 / 12, the mean Gregorian month. The sign is flipped so that
+            // Fmt.DaysPerMonth is 365.2425 / 12, the mean Gregorian month. The sign is flipped so that
             // wear is positive.
-            double perMonth = -slopePerDay * 30.436875;
+            double perMonth = -slopePerDay * Fmt.DaysPerMonth;
             trend.WearPerMonthPercent = Math.Round(perMonth, 3);
             // The current overall health is preferred over the last history point.
             double current = r.HealthPercent ?? r.History[n - 1].HealthPercent;
@@ -434,7 +434,7 @@ namespace BatteryAnalyzer
                 p.Text = "not within the next 20 years at the current rate";
                 return p;
             }
-            p.Date = anchor.AddDays(months * 30.436875);
+            p.Date = anchor.AddDays(months * Fmt.DaysPerMonth);
             // Within 31 days of the anchor the text is relative to now; otherwise it is relative
             // to the report date.
             bool recent = Math.Abs((now - anchor).TotalDays) <= 31.0;

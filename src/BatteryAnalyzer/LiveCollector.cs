@@ -521,7 +521,7 @@ namespace BatteryAnalyzer
         {
             // Returns the absolute value, so a discharge reported as -15000 comes back as 15000.
             // Anything above 500,000 mW is treated as invalid.
-            if (v == null || v.Value == UnknownRate || v.Value == -2147483648L) return null;
+            if (v == null || v.Value == UnknownRate || v.Value == -UnknownRate) return null;
             long magnitude = Math.Abs(v.Value);
             if (magnitude > 500000L) return null;
             return magnitude;

@@ -60,7 +60,7 @@ namespace LanmeLio.Alarm
             opt = o;
             // Test runs use a different title, so a second launch looking for AgentTitle never
             // finds a test instance.
-            Text = o.TestMode ? "LanmeLio.BatteryChargeAlarm.Agent.Test" : AgentTitle;
+            Text = o.TestMode ? AgentTitle + ".Test" : AgentTitle;
             ShowInTaskbar = false;
             FormBorderStyle = FormBorderStyle.None;
             StartPosition = FormStartPosition.Manual;
@@ -770,7 +770,7 @@ namespace LanmeLio.Alarm
 
         public void SimBusy(bool on)
         {
-            notifier.SimUserState = on ? 2 : 5; // busy : not busy
+            notifier.SimUserState = on ? NativeMethods.QUNS_BUSY : NativeMethods.QUNS_ACCEPTS_NOTIFICATIONS;
             if (log != null) log.Write("STEP", on ? "busy on (full-screen app)" : "busy off");
         }
 

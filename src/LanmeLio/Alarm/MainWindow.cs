@@ -598,8 +598,8 @@ namespace LanmeLio.Alarm
 			{
 				var l = waiting[0];
 				note = l.Dir == AlertDir.High
-					? "Already at or above " + l.Percent + "%: this alert comes back after you unplug, or when the charge drops below " + (l.IsFull ? 90 : l.Percent - 3) + "% and rises again."
-					: "Already at or below " + l.Percent + "%: this alert comes back after you plug in, or when the charge rises above " + (l.Percent + 3) + "% and drops again.";
+					? "Already at or above " + l.Percent + "%: this alert comes back after you unplug, or when the charge drops below " + (l.IsFull ? AlertEngine.FullRearmPercent : l.Percent - AlertEngine.Hysteresis) + "% and rises again."
+					: "Already at or below " + l.Percent + "%: this alert comes back after you plug in, or when the charge rises above " + (l.Percent + AlertEngine.Hysteresis) + "% and drops again.";
 			}
 			settingsCard.SetNote(note);
 		}
@@ -647,7 +647,7 @@ namespace LanmeLio.Alarm
 			}
 			stats.Footnote = core.IsDemo
 				? "Sample history for the demo."
-				: "Kept only on this PC, for " + 30 + " days. Time asleep on the charger above 80% counts too.";
+				: "Kept only on this PC, for " + HistoryStore.KeepDays + " days. Time asleep on the charger above 80% counts too.";
 			stats.Set(today, week, summary, tone);
 			Relayout();
 		}

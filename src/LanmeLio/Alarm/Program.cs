@@ -64,7 +64,7 @@ namespace LanmeLio.Alarm
                     // agent that is already running exits at once rather than
                     // popping a window open. Other launches ask the running
                     // agent to show its window.
-                    if (!opt.StartHidden) Agent.SignalFirstInstance("LanmeLio.BatteryChargeAlarm.Agent" + opt.InstanceSuffix);
+                    if (!opt.StartHidden) Agent.SignalFirstInstance(Agent.AgentTitle + opt.InstanceSuffix);
                     if (opt.AlertLog != null) new AlertLog(opt.AlertLog + ".second").Write("SECOND", opt.StartHidden ? "already running: --tray launch ends" : "already running: asked the first instance to show its window");
                     // The mutex is disposed without a release, because this process never owned
                     // it.
