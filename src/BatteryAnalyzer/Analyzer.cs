@@ -252,7 +252,7 @@ namespace BatteryAnalyzer
             }
             if (discharging && s.WindowsRunTimeMinutes != null && s.WindowsRunTimeMinutes.Value > 0)
             {
-                l.WindowsEstimateMinutes = (double)s.WindowsRunTimeMinutes.Value;
+                l.WindowsEstimateMinutes = s.WindowsRunTimeMinutes.Value;
             }
             if (s.VoltageMV != null && s.VoltageMV.Value > 0)
             {
@@ -357,10 +357,10 @@ namespace BatteryAnalyzer
                 return;
             }
             DateTime t0 = r.History[0].Date;
-            double stepDays = (r.History[n - 1].Date - t0).TotalDays;
+            double spanDays = (r.History[n - 1].Date - t0).TotalDays;
             // Fewer than 3 points or less than 14 days between the first and last midpoints gives
             // no projection. Both projections stay "not enough data".
-            if (stepDays < 14.0)
+            if (spanDays < 14.0)
             {
                 trend.Message = "Not enough data: the history covers less than two weeks.";
                 return;

@@ -302,7 +302,7 @@ namespace BatteryAnalyzer
                 {
                     // Both pipes are drained asynchronously before waiting. If powercfg filled a
                     // redirected pipe that nobody was reading, it would block and hit the timeout.
-                    var logTask = process.StandardOutput.ReadToEndAsync();
+                    var outputTask = process.StandardOutput.ReadToEndAsync();
                     var errorTask = process.StandardError.ReadToEndAsync();
                     // The note below hard-codes 20 s, so it has to change along with
                     // PowercfgTimeoutMs.
@@ -317,7 +317,7 @@ namespace BatteryAnalyzer
                         return null;
                     }
                     process.WaitForExit(); // let the async redirects flush
-                    string message = (TaskText(logTask) + " " + TaskText(errorTask)).Trim();
+                    string message = (TaskText(outputTask) + " " + TaskText(errorTask)).Trim();
                     // A zero exit code alone is not enough: the report file must also exist.
                     if (process.ExitCode != 0 || !File.Exists(target))
                     {
@@ -531,9 +531,9 @@ namespace BatteryAnalyzer
         {
             // The code must fit in 32 bits. Its bytes are taken lowest first.
             if (code == null || code.Value <= 0 || code.Value > UnknownCapacity) return null;
-            byte[] chars = BitConverter.GetBytes((uint)code.Value);
+            byte[] bytes = BitConverter.GetBytes((uint)code.Value);
             var sb = new StringBuilder(4);
-            foreach (byte b in chars)
+            foreach (byte b in bytes)
             {
                 if (b == 0) continue;
                 // A single byte that is not printable ASCII rejects the whole code, so a numeric

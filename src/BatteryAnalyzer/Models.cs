@@ -139,7 +139,7 @@ namespace BatteryAnalyzer
 
         private static string LettersOnly(string s)
         {
-            var sb = new System.Text.StringBuilder(s.Length);
+            var sb = new StringBuilder(s.Length);
             foreach (var ch in s) if (char.IsLetterOrDigit(ch)) sb.Append(char.ToLowerInvariant(ch));
             return sb.ToString();
         }

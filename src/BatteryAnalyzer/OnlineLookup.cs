@@ -270,8 +270,7 @@ namespace BatteryAnalyzer
                 if (type.Length > 0 && type.IndexOf("json", StringComparison.OrdinalIgnoreCase) < 0)
                     throw new OnlineLookupException("the server did not return JSON");
 
-                Stream origin = resp.GetResponseStream();
-                using (origin)
+                using (Stream origin = resp.GetResponseStream())
                 using (var buf = new MemoryStream())
                 {
                     if (origin == null) throw new OnlineLookupException("empty response");
@@ -359,7 +358,7 @@ namespace BatteryAnalyzer
             if (!obj.ContainsKey("batteries") && !obj.ContainsKey("part"))
                 throw new OnlineLookupException("unexpected JSON in the response (no \"batteries\" or \"part\")");
 
-            var out_ = new OnlineResult
+            var result = new OnlineResult
             {
                 Query = Text(obj, "query", 120)
             };
@@ -375,7 +374,7 @@ namespace BatteryAnalyzer
                 };
                 // A part block is kept only if its pn or url survives sanitizing and the host
                 // filter.
-                if (p.PartNumber != null || p.Url != null) out_.Part = p;
+                if (p.PartNumber != null || p.Url != null) result.Part = p;
             }
 
             var laptop = Get(obj, "laptop") as IDictionary<string, object>;
@@ -387,7 +386,7 @@ namespace BatteryAnalyzer
                     Url          = SafeUrl(Text(laptop, "url", 2048), apiBase),
                     BatteryCount = Int(laptop, "battery_count")
                 };
-                if (l.Name != null) out_.Laptop = l;
+                if (l.Name != null) result.Laptop = l;
             }
 
             var list = Get(obj, "batteries") as IEnumerable;
@@ -398,7 +397,7 @@ namespace BatteryAnalyzer
                 {
                     // Only kept entries count toward the cap. Skipped or empty items do not use a
                     // slot.
-                    if (out_.Batteries.Count >= MaxBatteries) break;   // defensive cap
+                    if (result.Batteries.Count >= MaxBatteries) break;   // defensive cap
                     var item = raw as IDictionary<string, object>;
                     if (item == null) continue;
                     var b = new OnlineBattery
@@ -428,13 +427,13 @@ namespace BatteryAnalyzer
                         }
                     }
                     // A battery with neither title nor part number is discarded.
-                    if (b.Title != null || b.PartNumber != null) out_.Batteries.Add(b);
+                    if (b.Title != null || b.PartNumber != null) result.Batteries.Add(b);
                 }
             }
 
-            out_.SearchUrl = SafeUrl(Text(obj, "search_url", 2048), apiBase);
-            out_.GuideUrl  = SafeUrl(Text(obj, "guide_url", 2048), apiBase);
-            return out_;
+            result.SearchUrl = SafeUrl(Text(obj, "search_url", 2048), apiBase);
+            result.GuideUrl  = SafeUrl(Text(obj, "guide_url", 2048), apiBase);
+            return result;
         }
 
         /// <summary>Accept only HTTPS/HTTP URLs on the public battery domain or
