@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 
 using LanmeLio.Kit;
-using WinFormsProgram = System.Windows.Forms.Application;
 
 namespace LanmeLio.Alarm
 {
@@ -275,7 +274,7 @@ namespace LanmeLio.Alarm
             }
             catch (Exception ex) { KitProgram.LogError(ex); }
             // This runs even if cleanup throws, so the message loop always ends.
-            WinFormsProgram.ExitThread();
+            Application.ExitThread();
         }
 
         private static void Safe(Action a)
@@ -320,8 +319,7 @@ namespace LanmeLio.Alarm
             if (exiting) return;
             // The program stays in the tray only if there is a tray icon and a battery has been
             // seen at some point. Otherwise closing the window ends it.
-            bool keepTrying = tray != null && core.EverHadBattery;
-            if (!keepTrying)
+            if (tray == null || !core.EverHadBattery)
             {
                 ExitApp();
                 return;
@@ -435,8 +433,8 @@ namespace LanmeLio.Alarm
             foreach (Guid g in guids)
             {
                 // The foreach variable can't be passed by ref, so it is copied to a local first.
-                Guid gg = g;
-                IntPtr handle = NativeMethods.RegisterPowerSettingNotification(Handle, ref gg,
+                Guid guid = g;
+                IntPtr handle = NativeMethods.RegisterPowerSettingNotification(Handle, ref guid,
                     NativeMethods.DEVICE_NOTIFY_WINDOW_HANDLE);
                 // A failed registration returns zero and is not kept. The poll timer still covers
                 // those changes.

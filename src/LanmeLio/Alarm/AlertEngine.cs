@@ -124,16 +124,16 @@ namespace LanmeLio.Alarm
 
             // True only when the previous reading had a battery, so a first reading, or one after
             // a poll with no battery, counts as a fresh start.
-            bool galvanizing = last != null && last.HasBattery;
-            bool newSession  = galvanizing && last.OnAc != r.OnAc;     // plugged or unplugged
+            bool hadBattery = last != null && last.HasBattery;
+            bool newSession  = hadBattery && last.OnAc != r.OnAc;     // plugged or unplugged
             // The stall clock keeps running only while plugged in with the charge level or
             // falling; any rise, unplug or power change restarts it.
-            if (!galvanizing || !r.OnAc || newSession || r.Percent > last.Percent)
+            if (!hadBattery || !r.OnAc || newSession || r.Percent > last.Percent)
                 lastRise = now;
 
             // Must run before the re-arm loop and the checks on Current, which read heldPercent
             // through MovedBack.
-            TrackHold(r, !galvanizing || newSession);
+            TrackHold(r, !hadBattery || newSession);
             last = r;
 
             List<Level> levels = levelSource();

@@ -161,37 +161,37 @@ namespace LanmeLio.Alarm {
             var start = now.Date.AddDays(-7);
             var segs = new List<Seg>();
             for (int d = 0; d < 7; d++) {
-                double D = d * 1440;
+                double dayStart = d * 1440;
                 // The offset ranges from -11 to +11 minutes. Example: day 1 gives 37 % 23 - 11 =
                 // 3.
-                double jit = (d * 37) % 23 - 11;
+                double jitter = (d * 37) % 23 - 11;
                 // The drain ranges from 0.26 to 0.332 percent per minute. Example: day 1 gives
                 // 0.26 + 6 × 0.012 = 0.332.
-                double dis = 0.26 + ((d * 13) % 7) * 0.012;
+                double drain = 0.26 + ((d * 13) % 7) * 0.012;
 
-                Add(segs, D + 0, D + 465 + jit, true, true, 0, 100);          // charged overnight
-                Add(segs, D + 465 + jit, D + 500 + jit, true, false, 0, 100);  // morning
-                Add(segs, D + 500 + jit, D + 760 + jit, false, false, -dis, 0);// commute
-                Add(segs, D + 760 + jit, D + 1050 - jit, true, false, 1.0, 100); // desk
+                Add(segs, dayStart + 0, dayStart + 465 + jitter, true, true, 0, 100);          // charged overnight
+                Add(segs, dayStart + 465 + jitter, dayStart + 500 + jitter, true, false, 0, 100);  // morning
+                Add(segs, dayStart + 500 + jitter, dayStart + 760 + jitter, false, false, -drain, 0);// commute
+                Add(segs, dayStart + 760 + jitter, dayStart + 1050 - jitter, true, false, 1.0, 100); // desk
                 if (d < 6) {
-                    Add(segs, D + 1050 - jit, D + 1310, false, false, -(dis + (d == 2 || d == 4 ? 0.03 : 0)), 0);
-                    Add(segs, D + 1310, D + 1410, true, false, 1.1, 100);  // second charge
-                    Add(segs, D + 1410, D + 1440, true, true, 0, 100);
+                    Add(segs, dayStart + 1050 - jitter, dayStart + 1310, false, false, -(drain + (d == 2 || d == 4 ? 0.03 : 0)), 0);
+                    Add(segs, dayStart + 1310, dayStart + 1410, true, false, 1.1, 100);  // second charge
+                    Add(segs, dayStart + 1410, dayStart + 1440, true, true, 0, 100);
                     continue;
                 }
-                Add(segs, D + 1050 - jit, D + 1305, false, false, -0.27, 0);   // afternoon away
-                Add(segs, D + 1305, D + 1360, true, false, 1.1, 80);           // short top-up, capped
-                Add(segs, D + 1360, D + 1410, false, false, -0.20, 0);         // into the evening
-                Add(segs, D + 1410, D + 1440, false, true, -0.004, 0);         // asleep overnight
+                Add(segs, dayStart + 1050 - jitter, dayStart + 1305, false, false, -0.27, 0);   // afternoon away
+                Add(segs, dayStart + 1305, dayStart + 1360, true, false, 1.1, 80);           // short top-up, capped
+                Add(segs, dayStart + 1360, dayStart + 1410, false, false, -0.20, 0);         // into the evening
+                Add(segs, dayStart + 1410, dayStart + 1440, false, true, -0.004, 0);         // asleep overnight
             }
             // 7 × 1440 minutes after the start is the last midnight.
-            double E = 10080; // last midnight
-            Add(segs, E + 0, E + 465, false, true, -0.004, 0);
-            Add(segs, E + 465, E + 640, false, false, -0.28, 0);
-            Add(segs, E + 640, E + 702, true, false, 1.0, 80);
-            Add(segs, E + 702, E + 820, false, false, -0.36, 0);
+            double lastMidnight = 10080;
+            Add(segs, lastMidnight + 0, lastMidnight + 465, false, true, -0.004, 0);
+            Add(segs, lastMidnight + 465, lastMidnight + 640, false, false, -0.28, 0);
+            Add(segs, lastMidnight + 640, lastMidnight + 702, true, false, 1.0, 80);
+            Add(segs, lastMidnight + 702, lastMidnight + 820, false, false, -0.36, 0);
             // Ending one minute past now lets the loop include the current minute.
-            Add(segs, E + 820, (now - start).TotalMinutes + 1, true, false, 1.0, 100);
+            Add(segs, lastMidnight + 820, (now - start).TotalMinutes + 1, true, false, 1.0, 100);
 
             var list = new List<Sample>();
             double level = 100;

@@ -81,8 +81,8 @@ namespace LanmeLio.Alarm
             {
                 Hint = HintKind.Draining;
                 HintPercent = r.Percent;
-                HintDrop = oldest.Value - r.Percent;
-                HintMinutes = (int) Math.Round((r.Time - oldest.Key).TotalMinutes);
+                HintDrop = drop;
+                HintMinutes = (int) Math.Round(minutes);
             }
         }
 

@@ -126,17 +126,17 @@ namespace LanmeLio.Alarm
         {
             get
             {
-                const string keep = " Unplug now so it doesn't sit full on the charger, which wears it fastest.";
+                const string unplugAdvice = " Unplug now so it doesn't sit full on the charger, which wears it fastest.";
                 if (Level.Dir == AlertDir.Low)
                     return "The battery is down to " + Percent + "%. Plug in the charger now: running it nearly empty wears it faster.";
                 if (Stalled)
-                    return "The charge hasn't risen for " + (int)AlertEngine.StallTime.TotalMinutes + " minutes, so this is as full as it gets." + keep;
+                    return "The charge hasn't risen for " + (int)AlertEngine.StallTime.TotalMinutes + " minutes, so this is as full as it gets." + unplugAdvice;
                 if (ReportedFull)
-                    return "The laptop stopped charging at " + Percent + "% and reports the battery as full." + keep;
+                    return "The laptop stopped charging at " + Percent + "% and reports the battery as full." + unplugAdvice;
                 if (Level.IsFull)
-                    return "The battery is at 100%." + keep;
+                    return "The battery is at 100%." + unplugAdvice;
                 return (Percent > Level.Percent ? "The battery is at " + Percent + "%, past the " + Level.Percent + "% you picked."
-                    : "The battery has charged to " + Percent + "%, the level you picked.") + keep;
+                    : "The battery has charged to " + Percent + "%, the level you picked.") + unplugAdvice;
             }
         }
 

@@ -683,7 +683,7 @@ namespace LanmeLio.Alarm
             r.HasBattery = !noBattery;
             // For example, 0.87 becomes 87. Math.Round rounds a midpoint to even, so 0.875 becomes
             // 88.
-            r.Percent = noBattery ? 0 : (int)Math.Round((double)(pct * 100f));
+            r.Percent = noBattery ? 0 : (int)Math.Round(pct * 100f);
             r.Charging = !noBattery && (bcs & BatteryChargeStatus.Charging) != 0;
             r.OnAc = s.PowerLineStatus == PowerLineStatus.Online
                      || (s.PowerLineStatus == PowerLineStatus.Unknown && r.Charging);
@@ -702,7 +702,7 @@ namespace LanmeLio.Alarm
         /// <summary>
         /// Some firmware reports this value as signed, so Valid also rejects its negation.
         /// </summary>
-        private const long UnknownRate = unchecked((long)0x80000000); // 2147483648 mW
+        private const long UnknownRate = 0x80000000; // 2147483648 mW
         private const long UnknownCapacity = 0xFFFFFFFF;
 
         // Null when WMI has nothing. Fills in Watts, RemainingWh and FullWh where it can, and takes the
@@ -717,7 +717,7 @@ namespace LanmeLio.Alarm
             RateInfo r = new RateInfo();
             r.Time = now;
             double ch = 0, dis = 0, rem = 0;
-            bool seenCh = false, seenDis = false, seenRem = false, chg = false, dschg = false;
+            bool seenCh = false, seenDis = false, seenRem = false, charging = false, discharging = false;
             foreach (Dictionary<string, object> row in rows)
             {
                 long? cRate = Valid(Wmi.Long(row, "ChargeRate"));
@@ -729,15 +729,15 @@ namespace LanmeLio.Alarm
                 // Capacities are in mWh and must be above 0, not the unknown marker, and below
                 // 10,000,000 (10 kWh). Valid readings are summed across batteries.
                 if (remCap.HasValue && remCap.Value > 0 && remCap.Value != UnknownCapacity && remCap.Value < 10000000) { rem += remCap.Value; seenRem = true; }
-                if (Wmi.Bool(row, "Charging") == true) chg = true;
-                if (Wmi.Bool(row, "Discharging") == true) dschg = true;
+                if (Wmi.Bool(row, "Charging") == true) charging = true;
+                if (Wmi.Bool(row, "Discharging") == true) discharging = true;
             }
             // A charge rate of 45000 mW gives 45.0 W, and a discharge of 12500 mW gives -12.5 W.
             // With a flag set but no usable rate, Watts is left unset. With neither flag set, it
             // is 0.
-            if (chg && seenCh && ch > 0) r.Watts = ch / 1000.0;
-            else if (dschg && seenDis && dis > 0) r.Watts = -dis / 1000.0;
-            else if (!chg && !dschg) r.Watts = 0;
+            if (charging && seenCh && ch > 0) r.Watts = ch / 1000.0;
+            else if (discharging && seenDis && dis > 0) r.Watts = -dis / 1000.0;
+            else if (!charging && !discharging) r.Watts = 0;
             // For example, 41230 mWh becomes 41.23 Wh.
             if (seenRem) r.RemainingWh = rem / 1000.0;
 

@@ -115,7 +115,7 @@ namespace LanmeLio.Alarm
             }
             catch (Exception ex) { log.AppendLine("exception: " + ex); }
             // The report is written only with --out, as UTF-8 with a BOM.
-            if (opt.OutFile != null) System.IO.File.WriteAllText(opt.OutFile, log.ToString(), new UTF8Encoding(true));
+            if (opt.OutFile != null) File.WriteAllText(opt.OutFile, log.ToString(), new UTF8Encoding(true));
             return 0;
         }
     }

@@ -64,7 +64,7 @@ namespace LanmeLio.Alarm
                 line = line.Trim();
                 if (line.Length == 0) continue;
 
-                string[] words = line.Split(new char[] { ' ', '\t' }, System.StringSplitOptions.RemoveEmptyEntries);
+                string[] words = line.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                 string verb = words[0];
 
                 // "start" and "speed" are settings, not steps. They don't move the running offset
@@ -104,7 +104,7 @@ namespace LanmeLio.Alarm
                 Step step = new Step();
                 step.At = offset;
                 step.Words = new string[words.Length - at];
-                System.Array.Copy(words, at, step.Words, 0, step.Words.Length);
+                Array.Copy(words, at, step.Words, 0, step.Words.Length);
                 step.Line = lineNo;
                 step.Text = string.Join(" ", step.Words);
                 d.steps.Add(step);

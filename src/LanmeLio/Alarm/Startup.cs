@@ -145,10 +145,8 @@ namespace LanmeLio.Alarm
                 return Query();
             if (UseWinRt)
             {
-                StartupInfo result;
-                try { result = Packaged(on ? PackagedStartup.Enable() : PackagedStartup.Disable()); }
-                catch (Exception ex) { result = WinRtError(ex); }
-                return result;
+                try { return Packaged(on ? PackagedStartup.Enable() : PackagedStartup.Disable()); }
+                catch (Exception ex) { return WinRtError(ex); }
             }
             try
             {
@@ -256,9 +254,9 @@ namespace LanmeLio.Alarm
             return Info(StartupState.Error, true, "Couldn't use the Windows startup task: " + msg);
         }
 
-        private static StartupInfo Info(StartupState s, bool packaged, string detail)
+        private static StartupInfo Info(StartupState s, bool isPackaged, string detail)
         {
-            return new StartupInfo { State = s, Packaged = packaged, Detail = detail };
+            return new StartupInfo { State = s, Packaged = isPackaged, Detail = detail };
         }
     }
 
@@ -326,8 +324,7 @@ namespace LanmeLio.Alarm
                     case Windows.Foundation.AsyncStatus.Error:
                         {
                             // ErrorCode carries the failure HRESULT as an exception.
-                            Exception err = op.ErrorCode;
-                            throw err ?? new InvalidOperationException("The Windows startup task call failed.");
+                            throw op.ErrorCode ?? new InvalidOperationException("The Windows startup task call failed.");
                         }
                     default: throw new OperationCanceledException("The Windows startup task call was canceled.");
                 }

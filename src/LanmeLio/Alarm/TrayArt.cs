@@ -51,18 +51,18 @@ namespace LanmeLio.Alarm {
                     float maxW = size * (narrow ? 0.96f : 0.9f);
                     // Only the width is squeezed, and only when the text overflows. A 16 px tile
                     // showing 100 allows 15.36 px.
-                    float wide = sz.Width > maxW ? maxW / sz.Width : 1f;
-                    float left = (size - sz.Width * wide) / 2f;
+                    float scaleX = sz.Width > maxW ? maxW / sz.Width : 1f;
+                    float left = (size - sz.Width * scaleX) / 2f;
                     // Cap height is taken as 70% of the font size, and the cap band is centred.
                     // Subtracting ascent minus cap moves the origin up from the cell top. For 45
                     // at 16 px, the font is 12.8 and the cap is 8.96.
                     float top = (size - cap) / 2f - (ascent - cap);
                     // The transform is undone so it applies only to this one string.
-                    System.Drawing.Drawing2D.GraphicsState box = g.Save();
+                    System.Drawing.Drawing2D.GraphicsState saved = g.Save();
                     g.TranslateTransform(left, (float)Math.Round(top));
-                    g.ScaleTransform(wide, 1f);
+                    g.ScaleTransform(scaleX, 1f);
                     g.DrawString(text, font, brush, 0, 0, sf);
-                    g.Restore(box);
+                    g.Restore(saved);
                 }
             }
             return bmp;
@@ -86,9 +86,9 @@ namespace LanmeLio.Alarm {
             int[] sizes = { 16, 20, 24, 28, 32 };
             // Columns are 200 px wide, because the largest icon shown at 6x is 192 px. The extra
             // 48 px leaves room for a strip of icons at real size.
-            int cellW = looks.Length * 200 + 8;
-            int cellH = sizes.Length * 200 + 8 + 48;
-            using (Bitmap all = new Bitmap(cellW, cellH)) {
+            int sheetW = looks.Length * 200 + 8;
+            int sheetH = sizes.Length * 200 + 8 + 48;
+            using (Bitmap all = new Bitmap(sheetW, sheetH)) {
                 using (Graphics g = Graphics.FromImage(all)) {
                     g.Clear(Color.FromArgb(32, 32, 32));
                     // Nearest-neighbour sampling keeps the 6x pixels sharp.
@@ -98,7 +98,7 @@ namespace LanmeLio.Alarm {
                         for (int c = 0; c < looks.Length; c++) {
                             using (Bitmap icon = Draw(sizes[r], looks[c], levels[c])) {
                                 g.DrawImage(icon, new Rectangle(8 + c * 200, 8 + r * 200, sizes[r] * 6, sizes[r] * 6));
-                                g.DrawImageUnscaled(icon, 8 + (r * looks.Length + c) * 40, cellH - 40);
+                                g.DrawImageUnscaled(icon, 8 + (r * looks.Length + c) * 40, sheetH - 40);
                             }
                         }
                     }

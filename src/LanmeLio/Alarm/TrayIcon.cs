@@ -21,7 +21,7 @@ namespace LanmeLio.Alarm
         /// <summary>
         /// Both handles belong to this instance and are destroyed on replacement or in Dispose.
         /// </summary>
-        private nint icon, balloonIcon;
+        private IntPtr icon, balloonIcon;
         private bool added, disposed;
         private string tip = string.Empty, iconKey;
         private TrayLook look = TrayLook.NoBattery;
@@ -52,18 +52,18 @@ namespace LanmeLio.Alarm
             look = newLook;
             percent = newPercent;
             // szTip holds 128 characters including the terminator.
-            string tip2 = Fmt.Short(tooltip ?? string.Empty, 127);
+            string newTip = Fmt.Short(tooltip ?? string.Empty, 127);
             int size = IconSize();
             // The size is part of the key, so a DPI change redraws even if look and percent stay
             // the same, e.g. 80 percent at 24 px versus 32 px.
             string key = newLook + "/" + newPercent + "/" + size;
-            bool art = key != iconKey;
+            bool artChanged = key != iconKey;
             // Nothing changed and the icon is showing: no shell call at all.
-            if (!art && tip2 == tip && added) return;
-            tip = tip2;
-            if (art)
+            if (!artChanged && newTip == tip && added) return;
+            tip = newTip;
+            if (artChanged)
             {
-                nint old = icon;
+                IntPtr old = icon;
                 icon = TrayArt.Create(size, newLook, newPercent);
                 iconKey = key;
                 // The new icon goes to the shell before the old handle is destroyed, so the shell
@@ -201,9 +201,9 @@ namespace LanmeLio.Alarm
         {
             try
             {
-                nint tray = NativeMethods.FindWindow("Shell_TrayWnd", null);
+                IntPtr tray = NativeMethods.FindWindow("Shell_TrayWnd", null);
                 // GetDpiForWindow returns 0 when it fails, which falls through to the system DPI.
-                uint dpi = (uint)(tray != IntPtr.Zero ? (int)NativeMethods.GetDpiForWindow(tray) : 0);
+                uint dpi = tray != IntPtr.Zero ? NativeMethods.GetDpiForWindow(tray) : 0;
                 if (dpi == 0) dpi = NativeMethods.GetDpiForSystem();
                 return dpi > 0 ? (int)dpi : 96;
             }
@@ -223,7 +223,7 @@ namespace LanmeLio.Alarm
             return (int)Math.Round(16 * dpi / 96.0);
         }
 
-        private nint BalloonIcon()
+        private IntPtr BalloonIcon()
         {
             if (balloonIcon != IntPtr.Zero) return balloonIcon;
             int size = 32;   // a large balloon icon is SM_CXICON-sized
