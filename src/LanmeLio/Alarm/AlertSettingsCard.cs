@@ -50,7 +50,7 @@ namespace LanmeLio.Alarm {
     readonly Row notify, sound, popup, quiet, start;
     readonly Segmented soundChoice;
     readonly Stepper repeats, quietFrom, quietTo;
-    readonly TinyLabel quietTo_;
+    readonly TinyLabel quietToLabel;
     readonly FlatButton test, learnMore, startupSettings;
 
     AlarmSettings settings;
@@ -77,8 +77,8 @@ namespace LanmeLio.Alarm {
       var c = AddTile(t, "custom", 85, AlertDir.High);
       c.Custom = true;
 
-      custom = new Stepper(t, "Custom alert level", 5, 100, 1, 85, suffix: v => v + "%", wild: "100%");
-      custom.ValueChanged += (s, e) => { if (!suppress && settings != null) { settings.CustomPercent = custom.Value; UpdateCustomTile(); Changed2(); } };
+      custom = new Stepper(t, "Custom alert level", 5, 100, 1, 85, suffix: v => v + "%", widest: "100%");
+      custom.ValueChanged += (s, e) => { if (!suppress && settings != null) { settings.CustomPercent = custom.Value; UpdateCustomTile(); RaiseChanged(); } };
       Controls.Add(custom);
 
       // How it alerts
@@ -90,12 +90,12 @@ namespace LanmeLio.Alarm {
 
       soundChoice = new Segmented(t, "Alert sound", AlarmSettings.SoundLabels);
       soundChoice.SelectedChanged += (s, e) => {
-        if (!suppress && settings != null) { settings.SoundName = AlarmSettings.SoundIds[soundChoice.Selected]; Changed2(); }
+        if (!suppress && settings != null) { settings.SoundName = AlarmSettings.SoundIds[soundChoice.Selected]; RaiseChanged(); }
       };
-      repeats = new Stepper(t, "Times the sound plays", 1, 10, 1, 3, suffix: v => v + "×", wild: "10×");
+      repeats = new Stepper(t, "Times the sound plays", 1, 10, 1, 3, suffix: v => v + "×", widest: "10×");
       repeats.ValueChanged += (s, e) => {
         // The caption depends on the repeat count and may wrap differently, so the page reflows.
-        if (!suppress && settings != null) { settings.SoundRepeats = repeats.Value; UpdateCaptions(); Changed2(); Relayout(); }
+        if (!suppress && settings != null) { settings.SoundRepeats = repeats.Value; UpdateCaptions(); RaiseChanged(); Relayout(); }
       };
       test = new FlatButton(t, "Test", ButtonKind.Secondary, Glyphs.Play) { Compact = true };
       test.Click += (s, e) => { if (TestSound != null) TestSound(); };
@@ -103,12 +103,12 @@ namespace LanmeLio.Alarm {
 
       // Values are minutes after midnight in 30-minute steps, from 00:00 to 23:30; 22 × 60 = 1320
       // is 22:00 and 7 × 60 = 420 is 07:00.
-      quietFrom = new Stepper(t, "Quiet hours start", 0, 23 * 60 + 30, 30, 22 * 60, suffix: Txt.ClockMinutes, wild: "00:00", clock: true);
-      quietTo   = new Stepper(t, "Quiet hours end",   0, 23 * 60 + 30, 30,  7 * 60, suffix: Txt.ClockMinutes, wild: "00:00", clock: true);
-      quietTo_  = new TinyLabel(t, "to");
-      quietFrom.ValueChanged += (s, e) => { if (!suppress && settings != null) { settings.QuietFrom = quietFrom.Value; Changed2(); } };
-      quietTo.ValueChanged   += (s, e) => { if (!suppress && settings != null) { settings.QuietTo = quietTo.Value; Changed2(); } };
-      quiet.Extras.Add(quietFrom); quiet.Extras.Add(quietTo_); quiet.Extras.Add(quietTo);
+      quietFrom = new Stepper(t, "Quiet hours start", 0, 23 * 60 + 30, 30, 22 * 60, suffix: Txt.ClockMinutes, widest: "00:00", clock: true);
+      quietTo   = new Stepper(t, "Quiet hours end",   0, 23 * 60 + 30, 30,  7 * 60, suffix: Txt.ClockMinutes, widest: "00:00", clock: true);
+      quietToLabel  = new TinyLabel(t, "to");
+      quietFrom.ValueChanged += (s, e) => { if (!suppress && settings != null) { settings.QuietFrom = quietFrom.Value; RaiseChanged(); } };
+      quietTo.ValueChanged   += (s, e) => { if (!suppress && settings != null) { settings.QuietTo = quietTo.Value; RaiseChanged(); } };
+      quiet.Extras.Add(quietFrom); quiet.Extras.Add(quietToLabel); quiet.Extras.Add(quietTo);
 
       startupSettings = new FlatButton(t, "Open Startup settings", ButtonKind.Link, Glyphs.Settings) { Compact = true, Visible = false };
       startupSettings.Click += (s, e) => { if (OpenStartupSettings != null) OpenStartupSettings(); };
@@ -117,16 +117,16 @@ namespace LanmeLio.Alarm {
       learnMore = new FlatButton(t, "Why it helps", ButtonKind.Link, Glyphs.Info) { Compact = true };
       learnMore.Click += (s, e) => { if (LearnMore != null) LearnMore(); };
 
-      foreach (var r in new[] { sound, quiet, start }) foreach (var c2 in r.Extras) {
+      foreach (var r in new[] { sound, quiet, start }) foreach (var extra in r.Extras) {
         // Buttons go through AddButton; everything else is added as a plain child.
-        var b = c2 as FlatButton; if (b != null) AddButton(b); else Controls.Add(c2);
+        var b = extra as FlatButton; if (b != null) AddButton(b); else Controls.Add(extra);
       }
       AddButton(learnMore);
 
-      notify.Toggle.Toggled += (s, e) => { if (!suppress && settings != null) { settings.Notify = notify.Toggle.On; Changed2(); } };
-      sound.Toggle.Toggled  += (s, e) => { if (!suppress && settings != null) { settings.Sound = sound.Toggle.On; EnableExtras(); Changed2(); } };
-      popup.Toggle.Toggled  += (s, e) => { if (!suppress && settings != null) { settings.Popup = popup.Toggle.On; Changed2(); } };
-      quiet.Toggle.Toggled  += (s, e) => { if (!suppress && settings != null) { settings.QuietOn = quiet.Toggle.On; EnableExtras(); Changed2(); } };
+      notify.Toggle.Toggled += (s, e) => { if (!suppress && settings != null) { settings.Notify = notify.Toggle.On; RaiseChanged(); } };
+      sound.Toggle.Toggled  += (s, e) => { if (!suppress && settings != null) { settings.Sound = sound.Toggle.On; EnableExtras(); RaiseChanged(); } };
+      popup.Toggle.Toggled  += (s, e) => { if (!suppress && settings != null) { settings.Popup = popup.Toggle.On; RaiseChanged(); } };
+      quiet.Toggle.Toggled  += (s, e) => { if (!suppress && settings != null) { settings.QuietOn = quiet.Toggle.On; EnableExtras(); RaiseChanged(); } };
       start.Toggle.Toggled  += (s, e) => {
         if (suppress) return;
         // The switch stays disabled with a pending caption until SetStartup reports the outcome;
@@ -144,8 +144,7 @@ namespace LanmeLio.Alarm {
       var tile = new Tile { Id = id, Percent = pct, Dir = dir };
       tile.Toggle = new ToggleSwitch(t, id == "custom" ? "Custom alert" : pct + "% alert");
       tile.Toggle.OnColor = dir == AlertDir.Low ? Palette.Amber : Palette.Green;
-      var captured = tile;
-      tile.Toggle.Toggled += (s, e) => OnTileToggled(captured);
+      tile.Toggle.Toggled += (s, e) => OnTileToggled(tile);
       Controls.Add(tile.Toggle);
       tiles.Add(tile);
       return tile;
@@ -170,13 +169,13 @@ namespace LanmeLio.Alarm {
         default:        settings.CustomOn = on; break;
       }
       ApplyTileColors();
-      Changed2();
+      RaiseChanged();
     }
 
     /// <summary>
     /// Every settings change repaints and then notifies listeners.
     /// </summary>
-    void Changed2() { Invalidate(); if (Changed != null) Changed(); }
+    void RaiseChanged() { Invalidate(); if (Changed != null) Changed(); }
 
     // A change of measured height has to reflow the page rather than only repaint this card
     void Relayout() {
@@ -274,7 +273,7 @@ namespace LanmeLio.Alarm {
       bool snd = sound.Toggle.On;
       soundChoice.Enabled = snd; repeats.Enabled = snd;
       bool q = quiet.Toggle.On;
-      quietFrom.Enabled = q; quietTo.Enabled = q; quietTo_.Enabled = q;
+      quietFrom.Enabled = q; quietTo.Enabled = q; quietToLabel.Enabled = q;
       Invalidate();
     }
 
@@ -345,12 +344,12 @@ namespace LanmeLio.Alarm {
       // Two rows at scale 1 take 96 × 2 + 12 = 204 pixels, plus 12 below.
       y += rows * TileHeight + (rows - 1) * Gap + T.S(12);
 
-      int eachWidth = learnMore.Width;
+      int learnMoreW = learnMore.Width;
       // PaintContent repeats this width for the explanation, so the two formulas have to stay the
       // same.
-      int explainW = Math.Max(T.S(120), inner - eachWidth - T.S(12));
+      int explainW = Math.Max(T.S(120), inner - learnMoreW - T.S(12));
       int exH = Ui.WrappedHeight(Explain, T.Small, explainW);
-      if (apply) { explainY = y; learnMore.Location = new Point(x0 + inner - eachWidth, y - T.S(6)); }
+      if (apply) { explainY = y; learnMore.Location = new Point(x0 + inner - learnMoreW, y - T.S(6)); }
       // The button starts 6 above y, so the block is at least the button height less 10.
       y += Math.Max(exH, learnMore.Height - T.S(10));
 
@@ -389,19 +388,19 @@ namespace LanmeLio.Alarm {
       // Extras sit on the same line only if the text keeps at least the label's width or 230
       // scaled pixels, whichever is larger; otherwise they wrap below.
       bool inline = extras.Count > 0 && !(textW - extrasW - T.S(18) < Math.Max(Ui.Measure(r.Label, T.BodyBold).Width, T.S(230)));
-      var txt = inline ? textW - extrasW - T.S(18) : textW;
+      var captionW = inline ? textW - extrasW - T.S(18) : textW;
 
       // PaintRow measures the title height the same way; both must match or the caption drifts
       // from its layout.
       int titleH = Ui.Measure("Ag", T.BodyBold).Height;
-      int capH   = string.IsNullOrEmpty(r.Caption) ? 0 : T.S(2) + Ui.WrappedHeight(r.Caption, T.Small, txt);
+      int capH   = string.IsNullOrEmpty(r.Caption) ? 0 : T.S(2) + Ui.WrappedHeight(r.Caption, T.Small, captionW);
       int top = y + T.S(10);
       int textH = titleH + capH;
       // An inline row is at least 30 high so its chips fit beside a short caption.
       int rowH = Math.Max(textH, inline ? T.S(30) : r.Toggle.Height);
       if (apply) {
         r.Toggle.Location = new Point(x0, top + (titleH - r.Toggle.Height) / 2 + T.S(1));
-        r.Text = new Rectangle(textX, top, txt, textH);
+        r.Text = new Rectangle(textX, top, captionW, textH);
       }
       int bottom = top + rowH;
       if (extras.Count > 0) {
@@ -457,8 +456,8 @@ namespace LanmeLio.Alarm {
       Section(g, "REMIND ME AT", x0, sec1Y);
       foreach (var tile in tiles) PaintTile(g, tile);
 
-      int elbow = Math.Max(T.S(120), inner - learnMore.Width - T.S(12));
-      Ui.Wrapped(g, Explain, T.Small, Palette.Muted, new Rectangle(x0, explainY, elbow, Ui.WrappedHeight(Explain, T.Small, elbow)));
+      int explainW = Math.Max(T.S(120), inner - learnMore.Width - T.S(12));
+      Ui.Wrapped(g, Explain, T.Small, Palette.Muted, new Rectangle(x0, explainY, explainW, Ui.WrappedHeight(Explain, T.Small, explainW)));
       if (!string.IsNullOrEmpty(note)) {
         Ui.StatusIcon(g, Tone.Info, new RectangleF(x0, noteY + T.F(1), T.F(15), T.F(15)));
         Ui.Wrapped(g, note, T.Small, Palette.Ink(Tone.Info), new Rectangle(x0 + T.S(22), noteY, inner - T.S(24), Ui.WrappedHeight(note, T.Small, inner - T.S(24))));

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using LanmeLio.Kit;
-using D = System.Drawing.Drawing2D;
+using System.Drawing.Drawing2D;
 
 namespace LanmeLio.Alarm
 {
@@ -48,13 +48,12 @@ namespace LanmeLio.Alarm
 
         protected override void PaintContent(Graphics g)
         {
-            Rectangle plot;
-            int pad = T.S(30);
+            int legendH = T.S(30);
             Rectangle r = ContentRect;
             int tickH = Ui.Measure("8", T.Small).Height + T.S(8);
             int axisW = Ui.Measure("100%", T.Small).Width;
-            plot = new Rectangle(r.Left + axisW + T.S(10), r.Top + T.S(6),
-                Math.Max(10, r.Width - axisW - T.S(10)), Math.Max(10, r.Height - pad - tickH - T.S(6)));
+            Rectangle plot = new Rectangle(r.Left + axisW + T.S(10), r.Top + T.S(6),
+                Math.Max(10, r.Width - axisW - T.S(10)), Math.Max(10, r.Height - legendH - tickH - T.S(6)));
 
             DateTime start = end.AddHours(-24);
             // 1440 minutes span the plot width, so with 800 pixels a reading 6 hours after start
@@ -67,7 +66,7 @@ namespace LanmeLio.Alarm
             var series = samples.Where(s => s.Time >= start.AddMinutes(-2) && s.Time <= end).ToList();
 
             // Shade the spans the laptop was on the charger, from one plugged-in reading to the next.
-            using (var wet = new SolidBrush(Palette.GreenSoft))
+            using (var pluggedFill = new SolidBrush(Palette.GreenSoft))
             {
                 for (int i = 0; i < series.Count; i++)
                 {
@@ -82,7 +81,7 @@ namespace LanmeLio.Alarm
                     float a = Math.Max(plot.Left, x(t0)), b = Math.Min(plot.Right, x(t1));
                     // The extra half pixel overlaps the next span so neighbouring spans leave no
                     // seam.
-                    if (b > a) g.FillRectangle(wet, a, plot.Top, b - a + 0.5f, plot.Height);
+                    if (b > a) g.FillRectangle(pluggedFill, a, plot.Top, b - a + 0.5f, plot.Height);
                 }
             }
 
@@ -113,8 +112,8 @@ namespace LanmeLio.Alarm
                 using (var tick = new Pen(Palette.Track, 1)) g.DrawLine(tick, px, plot.Bottom, px, plot.Bottom + T.S(4));
                 Ui.TextAt(g, lbl, T.Small, Palette.Faint, (int)(px - ts.Width / 2f), plot.Bottom + T.S(6));
             }
-            Size ends = Ui.Measure("now", T.Small);
-            Ui.TextAt(g, "now", T.Small, Palette.Muted, plot.Right - ends.Width, plot.Bottom + T.S(6));
+            Size nowSize = Ui.Measure("now", T.Small);
+            Ui.TextAt(g, "now", T.Small, Palette.Muted, plot.Right - nowSize.Width, plot.Bottom + T.S(6));
 
             var drawn = new List<int>();
             foreach (Level lv in levels)
@@ -124,7 +123,7 @@ namespace LanmeLio.Alarm
                 drawn.Add(lv.Percent);                        // overlapping thresholds share one line
                 float py = y(lv.Percent);
                 Color c = lv.Dir == AlertDir.Low ? Palette.Amber : Palette.Green;
-                using (var marker = new Pen(c, T.F(1.3)) { DashStyle = D.DashStyle.Dash })
+                using (var marker = new Pen(c, T.F(1.3)) { DashStyle = DashStyle.Dash })
                     g.DrawLine(marker, plot.Left, py, plot.Right, py);
             }
 
@@ -139,7 +138,7 @@ namespace LanmeLio.Alarm
             }
             else
             {
-                using (var line = new Pen(Palette.Indigo, T.F(2.2)) { LineJoin = D.LineJoin.Round, StartCap = D.LineCap.Round, EndCap = D.LineCap.Round })
+                using (var line = new Pen(Palette.Indigo, T.F(2.2)) { LineJoin = LineJoin.Round, StartCap = LineCap.Round, EndCap = LineCap.Round })
                 {
                     var run = new List<PointF>();
                     for (int i = 0; i <= series.Count; i++)
@@ -157,7 +156,7 @@ namespace LanmeLio.Alarm
                         }
                         if (i < series.Count)
                             run.Add(new PointF(Math.Max(plot.Left, Math.Min(plot.Right, x(series[i].Time))),
-                                               (float)y(series[i].Percent)));
+                                               y(series[i].Percent)));
                     }
                 }
 
@@ -166,7 +165,7 @@ namespace LanmeLio.Alarm
                 // so stale data doesn't look current.
                 if ((end - last.Time).TotalMinutes <= 3)
                 {
-                    float cx = x(last.Time), cy = (float)y(last.Percent);
+                    float cx = x(last.Time), cy = y(last.Percent);
                     // The larger white dot under the indigo one draws a halo around the marker.
                     Ui.Dot(g, Color.White, cx, cy, T.F(5));
                     Ui.Dot(g, Palette.Indigo, cx, cy, T.F(3.5));
@@ -174,7 +173,7 @@ namespace LanmeLio.Alarm
             }
 
             // Legend
-            int ly = r.Bottom - pad + T.S(10);
+            int ly = r.Bottom - legendH + T.S(10);
             int lx = plot.Left;
             Ui.Fill(g, Palette.Indigo, new RectangleF(lx, ly + T.F(6), T.F(14), T.F(3)), T.F(1.5));
             lx += T.S(20);
@@ -189,7 +188,7 @@ namespace LanmeLio.Alarm
             // amber) exist.
             if (levels.Count > 0)
             {
-                using (var mk = new Pen(Palette.Green, T.F(1.3)) { DashStyle = D.DashStyle.Dash })
+                using (var mk = new Pen(Palette.Green, T.F(1.3)) { DashStyle = DashStyle.Dash })
                     g.DrawLine(mk, lx, ly + T.F(7), lx + T.F(14), ly + T.F(7));
                 lx += T.S(20);
                 Ui.TextAt(g, "Your alert levels", T.Small, Palette.Muted, lx, ly);

@@ -113,11 +113,10 @@ namespace LanmeLio.Alarm
         /// </summary>
         private int BodyHeight(int width)
         {
-            int text = width - Pad * 2;
+            int inner = width - Pad * 2;
             if (loading || !HasData)
             {
-                int textH2 = Ui.WrappedHeight(MessageText, T.Body, text - T.S(40));
-                return Math.Max(T.S(30), textH2);
+                return Math.Max(T.S(30), Ui.WrappedHeight(MessageText, T.Body, inner - T.S(40)));
             }
             int ring = Ring(width);
             return Math.Max((int)(ring * 0.86f) + T.S(6), Rows().Count * RowH);

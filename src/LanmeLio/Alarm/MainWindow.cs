@@ -81,13 +81,13 @@ namespace LanmeLio.Alarm
 			settingsCard.Changed += OnSettingsEdited;
 			settingsCard.StartupToggled += OnStartupToggled;
 			settingsCard.TestSound = () => agent.Notifier.TestSound(core.Settings.SoundName, core.Engine.Current != null && core.Engine.Current.Level.Dir == AlertDir.Low);
-			settingsCard.LearnMore = () => Links.Open(this, SiteLinks.Go("guide", SiteLinks.P("topic", "battery-life")));
+			settingsCard.LearnMore = () => Links.Open(this, SiteLinks.Go("guide", SiteLinks.Query("topic", "battery-life")));
 			settingsCard.OpenStartupSettings = OpenStartupSettings;
 			stats.ClearAction = ClearHistory;
 			health.AnalyzerAction = () => Links.Open(this, AppInfo.StoreUrl(BatteryAnalyzerStoreId));
 			health.ReplaceAction = OpenBatteryLink;
 			health.PartsAction = () => Links.Open(this, SiteLinks.Go("laptop", SiteLinks.Machine(core.Machine)));
-			limit.GuideAction = () => Links.Open(this, SiteLinks.Go("guide", SiteLinks.P("topic", "charge-limit")));
+			limit.GuideAction = () => Links.Open(this, SiteLinks.Go("guide", SiteLinks.Query("topic", "charge-limit")));
 
 			uiTimer.Interval = 1000;
 			uiTimer.Tick += (s, e) => OnUiTimer();
@@ -211,11 +211,11 @@ namespace LanmeLio.Alarm
 		private void OnCoreChanged()
 		{
 			if (IsDisposed || !IsHandleCreated) return;
-			// The flag is true when the card view applies: a battery is present, the demo runs, or
+			// cardView is true when the card view applies: a battery is present, the demo runs, or
 			// no reading has come in yet. When it equals noBatteryShown, the view on screen is the
 			// wrong one, so a full Render switches between the card view and the no-battery view.
-			bool none = core.Reading.HasBattery || core.IsDemo || !core.HasReading;
-			if (noBatteryShown == none) { Render(false); return; }
+			bool cardView = core.Reading.HasBattery || core.IsDemo || !core.HasReading;
+			if (noBatteryShown == cardView) { Render(false); return; }
 			// Still no battery: the no-battery view stays as it is and gets no live updates.
 			if (noBatteryShown) return;
 			FillLive();
@@ -348,11 +348,11 @@ namespace LanmeLio.Alarm
 		private void UpdateCardSet(bool scrollTop)
 		{
 			if (noBatteryShown) return;
-			var now = CardList();
+			var wanted = CardList();
 			// Compares card references in order. Layout alone is redone when the same cards stay.
-			if (!now.SequenceEqual(current))
+			if (!wanted.SequenceEqual(current))
 			{
-				current = now;
+				current = wanted;
 				ShowCards(scrollTop, current.ToArray());
 			}
 			else
@@ -569,11 +569,11 @@ namespace LanmeLio.Alarm
 		{
 			if (core.Engine.IsPaused(now))
 				return "Paused until " + Txt.Clock(core.Engine.PausedUntil.Value);
-			var current = core.Engine.Current;
-			if (current != null)
-				return current.Snoozed && current.SnoozedUntil != null
-					? "Snoozed until " + Txt.Clock(current.SnoozedUntil.Value)
-					: "Showing now (" + current.Level.Percent + "%)";
+			var alert = core.Engine.Current;
+			if (alert != null)
+				return alert.Snoozed && alert.SnoozedUntil != null
+					? "Snoozed until " + Txt.Clock(alert.SnoozedUntil.Value)
+					: "Showing now (" + alert.Level.Percent + "%)";
 			if (!core.Settings.Levels().Any(l => l.Enabled))
 				return "All levels are off";
 			var next = core.NextLevel();

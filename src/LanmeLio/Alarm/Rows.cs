@@ -135,7 +135,7 @@ namespace LanmeLio.Alarm
             string num = hasBattery ? percent + "%" : "—";
             Ui.TextFit(g, num, T.Huge, Palette.Text, left - T.S(2), top, leftW);
             // The height is measured from a fixed sample rather than from num, so the layout does
-            // not shift as the text changes. LayoutHeight uses the same sample.
+            // not shift as the text changes. LeftHeight uses the same sample.
             top += Ui.Measure("100%", T.Huge).Height;
             Ui.TextFit(g, stateLine, T.Body, Palette.Muted, left, top + T.S(2), leftW);
             top += T.S(2) + Ui.Measure("Ag", T.Body).Height + T.S(18);
@@ -144,43 +144,43 @@ namespace LanmeLio.Alarm
             PaintBar(g, new Rectangle(left, top, leftW - T.S(9), T.S(34)));
 
             // ---- the detail rows: alongside on a wide card, below it on a narrow one ----
-            int ry, rw, rh;
-            // ry and rw are the x position and width of the rows column, and rh is the y of its
-            // first row. On a wide card the column starts S(28) right of the 47% left column.
+            int rowsX, rowsW, rowsTop;
+            // rowsX and rowsW are the x position and width of the rows column, and rowsTop is the y of
+            // its first row. On a wide card the column starts S(28) right of the 47% left column.
             if (wide)
             {
-                ry = left + leftW + T.S(28);
-                rw = Width - Pad - ry;
-                rh = Pad + T.S(6);
+                rowsX = left + leftW + T.S(28);
+                rowsW = Width - Pad - rowsX;
+                rowsTop = Pad + T.S(6);
             }
             else
             {
-                ry = left;
-                rw = inner;
+                rowsX = left;
+                rowsW = inner;
                 // This matches MeasureHeight's narrow case, with the rows S(14) under the bar's
                 // mark labels.
-                rh = LeftHeight() + T.S(14);
+                rowsTop = LeftHeight() + T.S(14);
             }
             int rowH = RowH;
             for (int i = 0; i < rows.Count; i++)
             {
                 KvRow row = rows[i];
-                int y = rh + i * rowH;
+                int y = rowsTop + i * rowH;
                 // Separators go only between rows, never above the first.
                 if (i > 0)
                 {
-                    using (var p = new Pen(Palette.Track, 1f)) g.DrawLine(p, ry, y, ry + rw, y);
+                    using (var p = new Pen(Palette.Track, 1f)) g.DrawLine(p, rowsX, y, rowsX + rowsW, y);
                 }
                 int baseline = y + (rowH - Ui.Measure("Ag", T.BodyBold).Height) / 2;
                 // The label gets at most half the row. The value gets the rest less an S(14) gap
                 // and is right-aligned.
-                int lw = Math.Min(Ui.Measure(row.Label, T.Body).Width, rw / 2);
-                Ui.TextFit(g, row.Label, T.Body, Palette.Muted, ry, baseline, lw + T.S(2));
-                int vw = rw - lw - T.S(14);
+                int lw = Math.Min(Ui.Measure(row.Label, T.Body).Width, rowsW / 2);
+                Ui.TextFit(g, row.Label, T.Body, Palette.Muted, rowsX, baseline, lw + T.S(2));
+                int vw = rowsW - lw - T.S(14);
                 Size vs = Ui.Measure(row.Value, T.BodyBold);
                 int w = Math.Min(vs.Width, vw);
                 Color vc = row.Tone == Tone.Neutral ? Palette.Text : Palette.Ink(row.Tone);
-                Ui.TextFit(g, row.Value, T.BodyBold, vc, ry + rw - w, baseline, w + T.S(1));
+                Ui.TextFit(g, row.Value, T.BodyBold, vc, rowsX + rowsW - w, baseline, w + T.S(1));
             }
 
             // ---- the footnote, on its own soft band under the card body ----
@@ -191,7 +191,7 @@ namespace LanmeLio.Alarm
                 // over the plug button at the bottom. Because Height comes from MeasureHeight, the
                 // bottom-anchored value usually wins on a wide card, where the rows end above the
                 // left column.
-                int bodyBottom = Math.Max(rh + rows.Count * rowH + T.S(16),
+                int bodyBottom = Math.Max(rowsTop + rows.Count * rowH + T.S(16),
                                           Height - Pad - foot - (showPlug ? plug.Height + T.S(12) : 0));
                 var box = new RectangleF(left, bodyBottom, inner, foot);
                 Ui.Fill(g, Palette.GreySoft, box, T.F(10));
@@ -346,9 +346,9 @@ namespace LanmeLio.Alarm
 
         public override int MeasureHeight(int width)
         {
-            int icon = Math.Max(IconSize, TextHeight(width));
-            if (Stacked(width)) icon += T.S(14) + dismiss.Height;
-            return Pad * 2 + icon;
+            int content = Math.Max(IconSize, TextHeight(width));
+            if (Stacked(width)) content += T.S(14) + dismiss.Height;
+            return Pad * 2 + content;
         }
 
         protected override void LayoutChildren()
@@ -402,9 +402,9 @@ namespace LanmeLio.Alarm
         public Action ClearAction { get; set; }
         public string Footnote { get; set; }
 
-        public void Set(PeriodStats t, PeriodStats w, string tipText, Tone tone)
+        public void Set(PeriodStats todayStats, PeriodStats weekStats, string tipText, Tone tone)
         {
-            today = t; week = w; tip = tipText; tipTone = tone;
+            today = todayStats; week = weekStats; tip = tipText; tipTone = tone;
             LayoutChildren(); Invalidate();
         }
 
@@ -446,11 +446,11 @@ namespace LanmeLio.Alarm
             int left = Pad, w = Width - Pad * 2;
             int y = Pad + TitleHeight;
             int vw = ValueW;
-            // Today's column sits at weekR and the 7-day column at todayR, the rightmost. The
+            // Today's column sits at todayX and the 7-day column at weekX, the rightmost. The
             // headers and values below use the same pairing.
-            int todayR = left + w - vw, weekR = todayR - vw - T.S(8);
-            RightText(g, "TODAY", T.Label, Palette.Muted, weekR, vw, y);
-            RightText(g, "LAST 7 DAYS", T.Label, Palette.Muted, todayR, vw, y);
+            int weekX = left + w - vw, todayX = weekX - vw - T.S(8);
+            RightText(g, "TODAY", T.Label, Palette.Muted, todayX, vw, y);
+            RightText(g, "LAST 7 DAYS", T.Label, Palette.Muted, weekX, vw, y);
             y += HeaderH;
 
             string[] lab = { "Plugged in above 80%", "Below 20%", "Charge sessions", "Charge range" };
@@ -458,10 +458,10 @@ namespace LanmeLio.Alarm
             {
                 int ry = y + i * RowH;
                 using (var p = new Pen(Palette.Track, 1f)) g.DrawLine(p, left, ry, left + w, ry);
-                int base0 = ry + (RowH - Ui.Measure("Ag", T.BodyBold).Height) / 2;
-                Ui.TextFit(g, lab[i], T.Body, Palette.Muted, left, base0, weekR - left - T.S(6));
-                Value(g, today, i, weekR, vw, base0);
-                Value(g, week, i, todayR, vw, base0);
+                int baseline = ry + (RowH - Ui.Measure("Ag", T.BodyBold).Height) / 2;
+                Ui.TextFit(g, lab[i], T.Body, Palette.Muted, left, baseline, todayX - left - T.S(6));
+                Value(g, today, i, todayX, vw, baseline);
+                Value(g, week, i, weekX, vw, baseline);
             }
             y += 4 * RowH;
             if (!string.IsNullOrEmpty(tip))

@@ -196,8 +196,8 @@ namespace LanmeLio.Kit
             return b;
         }
 
-        private int Icon { get { return T.S(44); } }
-        private int TextLeft { get { return Pad + Icon + T.S(18); } }
+        private int IconSize { get { return T.S(44); } }
+        private int TextLeft { get { return Pad + IconSize + T.S(18); } }
         private int TextW(int width) { return Math.Max(T.S(120), width - TextLeft - Pad); }
 
         private int TextHeight(int width)
@@ -210,7 +210,7 @@ namespace LanmeLio.Kit
         {
             int h = TextHeight(width);
             if (actions.Count > 0) h += T.S(18) + actions[0].Height;
-            return Pad * 2 + Math.Max(Icon, h);
+            return Pad * 2 + Math.Max(IconSize, h);
         }
 
         protected override void LayoutChildren()
@@ -227,7 +227,7 @@ namespace LanmeLio.Kit
 
         protected override void PaintContent(Graphics g)
         {
-            var icon = new RectangleF(Pad, Pad, Icon, Icon);
+            var icon = new RectangleF(Pad, Pad, IconSize, IconSize);
             if (mark) Ui.Mark(g, icon, MarkStyle.Alarm);
             else Ui.StatusIcon(g, tone, icon);
             int w = TextW(Width), y = Pad;
@@ -244,7 +244,7 @@ namespace LanmeLio.Kit
         /// <summary>The Battery Analyzer's store product id.</summary>
         public const string AnalyzerStoreId = "STORE_PRODUCT_ID";
 
-        private const string Text1 = "Battery Analyzer reads the full battery report: the capacity over time, the charge cycles and the battery's part number.";
+        private const string AnalyzerText = "Battery Analyzer reads the full battery report: the capacity over time, the charge cycles and the battery's part number.";
         private readonly FlatButton analyzer, site;
 
         public ToolsCard(Theme t, AppWindow window) : base(t)
@@ -260,7 +260,7 @@ namespace LanmeLio.Kit
 
         public override int MeasureHeight(int width)
         {
-            return Pad * 2 + TitleHeight + Ui.WrappedHeight(Text1, T.Body, width - Pad * 2) + T.S(14) + analyzer.Height;
+            return Pad * 2 + TitleHeight + Ui.WrappedHeight(AnalyzerText, T.Body, width - Pad * 2) + T.S(14) + analyzer.Height;
         }
 
         protected override void LayoutChildren()
@@ -275,7 +275,7 @@ namespace LanmeLio.Kit
         protected override void PaintContent(Graphics g)
         {
             Rectangle r = ContentRect;
-            Ui.Wrapped(g, Text1, T.Body, Palette.Muted, new Rectangle(r.X, r.Y, r.Width, Ui.WrappedHeight(Text1, T.Body, r.Width)));
+            Ui.Wrapped(g, AnalyzerText, T.Body, Palette.Muted, new Rectangle(r.X, r.Y, r.Width, Ui.WrappedHeight(AnalyzerText, T.Body, r.Width)));
         }
     }
 }

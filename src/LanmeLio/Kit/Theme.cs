@@ -226,7 +226,7 @@ namespace LanmeLio.Kit
             return sb.ToString();
         }
 
-        public static Dictionary<string, string> P(string key, string value)
+        public static Dictionary<string, string> Query(string key, string value)
         {
             return new Dictionary<string, string> { { key, value } };
         }
